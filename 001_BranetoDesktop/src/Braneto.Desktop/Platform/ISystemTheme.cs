@@ -1,0 +1,15 @@
+using System.Text.Json;
+using Braneto.Desktop.Messaging.FromPage;
+using Braneto.Desktop.Messaging.ToPage;
+using Braneto.Desktop.Services;
+
+namespace Braneto.Desktop.Platform;
+
+using Json = System.Text.Json.JsonSerializer;
+
+/// <summary>Whether the Windows account is set to the light apps colour.</summary>
+internal interface ISystemTheme
+{
+    /// <summary>True when the account is set to the light apps colour, false for Windows' dark default.</summary>
+    bool PrefersLight { get; }
+}

@@ -1,0 +1,6 @@
+namespace Braneto.Shared;
+
+internal static class CodexTools
+{
+    public const string ApplyPatch = "apply_patch";
+}
