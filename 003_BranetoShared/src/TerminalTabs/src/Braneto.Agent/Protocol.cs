@@ -59,7 +59,7 @@ internal static partial class Protocol
             var slash = Math.Max(raw.LastIndexOf('\\'), raw.LastIndexOf('/'));
             var leaf = raw[(slash + 1)..];
             var keep = !leaf.Contains('.') || DotFolders.Contains(leaf);
-            var folder = (!keep) ? raw : (slash > 0) ? raw[..slash] : (slash == 0) ? raw[..1] : ".";
+            var folder = keep ? raw : (slash > 0) ? raw[..slash] : (slash == 0) ? raw[..1] : ".";
             if (changed != null && !Rooted(folder)) ///  joined to the leading cd
             {
                 folder = (folder == ".") ? changed : $"{changed.TrimEnd('/', '\\')}/{folder}";
