@@ -43,6 +43,15 @@ internal sealed class AgentHooks : IDisposable
     /// <summary>Hook-helper executable path in the application bundle.</summary>
     public static string HookExe => Path.Combine(AgentDirectory, AppPaths.Exe("braneto-hook"));
 
+    /// <summary>The hook helper's words before the agent and the event: <c>hook 1</c>.</summary>
+    public static string EventArgument { get; } = $"{Shared.HookCommands.Hook} {Version}";
+
+    /// <summary>The hook helper's words for Claude's status line: <c>statusline 1</c>.</summary>
+    public static string StatusEventArgument { get; } = $"{Shared.HookCommands.StatusLine} {Version}";
+
+    /// <summary>The agent word of Claude's hooks.</summary>
+    public const string Claude = Shared.AgentKinds.Claude;
+
     /// <summary>Claude settings path referenced by launched terminals.</summary>
     public static string ClaudeSettingsPath =>
         Path.Combine(AppPaths.DataDirectory, AgentFolder, "claude-settings.json");
@@ -353,7 +362,7 @@ internal sealed class AgentHooks : IDisposable
         message[name] is JsonValue v && v.TryGetValue(out bool flag) && flag;
 
     private static bool IsThisVersion(JsonObject message) =>
-        Shared.JsonRead.AsInt(message["v"]) is Version;
+        Shared.JsonRead.AsInt(message["v"]) == Version;
 
     private static StatusReport? StatusOf(JsonObject message)
     {

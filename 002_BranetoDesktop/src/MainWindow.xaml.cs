@@ -8,7 +8,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
 using Braneto.Desktop.Messaging;
-using Braneto.Desktop.Messaging.FromPage;
+using static Braneto.Desktop.Messaging.FromPage;
 using Braneto.Desktop.Platform;
 using Braneto.Desktop.Services;
 using Braneto.Desktop.Updates;

@@ -85,3 +85,22 @@ internal static class SerialPorts
 
     public static NetworkConsole Normalize(NetworkConsole c) => c with { Protocol = c.Protocol == "telnet" ? "telnet" : "raw", LineEnding = LineEndings.OrDefault(c.LineEnding) };
 }
+
+/// <summary>The values a serial port's settings take, as the settings file spells them.</summary>
+internal static class SerialOptions
+{
+    public static class Parity
+    {
+        public static readonly IReadOnlyList<string> All = ["none", "even", "odd", "mark", "space"];
+    }
+
+    public static class StopBits
+    {
+        public static readonly IReadOnlyList<string> All = ["1", "1.5", "2"];
+    }
+
+    public static class Flow
+    {
+        public static readonly IReadOnlyList<string> All = ["none", "rts/cts", "xon/xoff"];
+    }
+}

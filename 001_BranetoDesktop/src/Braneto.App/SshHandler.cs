@@ -1,8 +1,8 @@
 using System.Collections.Concurrent;
 using System.IO;
 using Braneto.Desktop.Messaging;
-using Braneto.Desktop.Messaging.FromPage;
-using Braneto.Desktop.Messaging.ToPage;
+using static Braneto.Desktop.Messaging.FromPage;
+using static Braneto.Desktop.Messaging.ToPage;
 using Braneto.Desktop.Services;
 
 namespace Braneto.Desktop.Features;

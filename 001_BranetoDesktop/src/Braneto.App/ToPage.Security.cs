@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Braneto.Desktop.GoBridge.Dto;
 
 namespace Braneto.Desktop.Messaging;
 

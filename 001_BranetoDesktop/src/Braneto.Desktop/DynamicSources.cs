@@ -103,13 +103,11 @@ internal sealed partial class DynamicSources
             // Identity carries the container name, lower-cased, so two containers differing only in case don't end up
             // sharing one file on a case-insensitive filesystem.
             yield return new SessionProfile(
-                Id: "docker-" + name.ToLowerInvariant(), Name: name,
-                Description: string.Join(" · ", new[] { image, status }.Where(x => !string.IsNullOrEmpty(x))),
-                Kind: "docker",
-                Program: $"docker exec -it {name} {BestShell}", ProfileCommand: "docker",
-                Env: null, Cwd: null,
-                Tags: LooksLikeProduction().IsMatch(name) ? new[] { "prod" } : null,
-                LogTitle: null, ProfileArgument: null);
+                id: "docker-" + name.ToLowerInvariant(), name: name,
+                description: string.Join(" · ", new[] { image, status }.Where(x => !string.IsNullOrEmpty(x))),
+                icon: "docker",
+                commandLine: $"docker exec -it {name} {BestShell}", source: "docker",
+                tags: LooksLikeProduction().IsMatch(name) ? new[] { "prod" } : null);
         }
     }
 
@@ -152,13 +150,11 @@ internal sealed partial class DynamicSources
 
             // Namespace and cluster in the id, so pods with the same name in two places, or a context change, never collide.
             yield return new SessionProfile(
-                Id: ("k8s-" + $"{context}-{@namespace}-{name}").ToLowerInvariant(), Name: name,
-                Description: $"{@namespace} · {context}",
-                Kind: "k8s",
-                Program: $"kubectl --context {context} -n {@namespace} exec -it {name} -- {BestShell}", ProfileCommand: "k8s",
-                Env: null, Cwd: null,
-                Tags: production ? new[] { "prod" } : null,
-                LogTitle: null, ProfileArgument: null);
+                id: ("k8s-" + $"{context}-{@namespace}-{name}").ToLowerInvariant(), name: name,
+                description: $"{@namespace} · {context}",
+                icon: "k8s",
+                commandLine: $"kubectl --context {context} -n {@namespace} exec -it {name} -- {BestShell}", source: "k8s",
+                tags: production ? new[] { "prod" } : null);
         }
     }
 

@@ -86,6 +86,9 @@ internal sealed partial class Sftp(IProcessRunner runner)
         }
     }
 
+    /// <summary>Runs one batch command against one host.</summary>
+    public string Run(string arguments, string command) => Run(arguments, [command]);
+
     /// <summary>
     /// What is in a directory, and the directory the server actually resolved it to. Leaving it blank - the
     /// browser's landing place, since the stored one is usually a Windows folder - is the home listing that

@@ -309,7 +309,8 @@ internal static partial class SshImport
                     n.Attribute(MRemote.Name)?.Value ?? "",
                     n.Attribute(MRemote.Hostname)?.Value ?? "",
                     n.Attribute(MRemote.Username)?.Value is { Length: > 0 } user ? user : null,
-                    int.TryParse(n.Attribute(MRemote.Port)?.Value, out var port) ? PortOf(port) : null))
+                    int.TryParse(n.Attribute(MRemote.Port)?.Value, out var port) ? PortOf(port) : null,
+                    null))
             // A connection with no host has nothing to connect to.
             .Where(h => h.Host.Length > 0)
             .ToList();

@@ -14,6 +14,9 @@ internal static class HookMessage
 
     public const int MaxFolders = 10;
 
+    /// <summary>The event a status-line message names.</summary>
+    public const string StatusEvent = "StatusLine";
+
     /// <summary>The message's own JSON field names.</summary>
     public static class Fields
     {

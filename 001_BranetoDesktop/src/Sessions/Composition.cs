@@ -115,6 +115,20 @@ internal static class Composition
             .AddSingleton<PageHost>();
     }
 
+    /// <summary>
+    /// The one platform object, as each platform interface it implements.
+    /// </summary>
+    public static IServiceCollection AddPlatform(this IServiceCollection services, object platform)
+    {
+        foreach (var face in new[] { typeof(IPageSink), typeof(IAppWindow), typeof(IFileDialogs), typeof(IDesktopShell),
+                     typeof(INotifier), typeof(ISystemProcesses), typeof(ISignInStart), typeof(ISystemTheme) })
+        {
+            if (face.IsInstanceOfType(platform))
+                services.AddSingleton(face, platform);
+        }
+        return services;
+    }
+
     private static IServiceCollection AddStartable<T>(this IServiceCollection services)
         where T : class, IStartable
     {

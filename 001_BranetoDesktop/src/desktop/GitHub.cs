@@ -1,7 +1,7 @@
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Braneto.Desktop.Messaging.FromPage;
+using static Braneto.Desktop.Messaging.FromPage;
 using Braneto.Desktop.Services;
 using Braneto.Shared;
 

@@ -14,6 +14,7 @@ internal static class Program
     public static int Main(string[] args) =>
         Path.GetFileNameWithoutExtension(Environment.ProcessPath ?? "") switch
         {
+            AgentExecutables.Hook when args is [HookCommands.StatusLine, ..] => Status(args),
             AgentExecutables.Hook => Hook(args),
             AgentExecutables.Askpass => Askpass.Run(args),
             AgentExecutables.Claude + "+" => Shim.Run(AgentExecutables.Claude, args),
@@ -45,6 +46,31 @@ internal static class Program
         catch (Exception)
         {
             // The agent is never held up by its hook.
+        }
+        return 0;
+    }
+
+    /// <summary>
+    /// <c>statusline 1 claude</c> as Claude's settings write it: Claude's status-line JSON on standard input
+    /// goes to the pane's window, and the line Claude shows is printed. Always 0, so Claude keeps the line.
+    /// </summary>
+    private static int Status(string[] args)
+    {
+        try
+        {
+            using var input = new StreamReader(Console.OpenStandardInput(), Utf8Output.Encoding);
+            var payload = input.ReadToEnd();
+            using (var output = new StreamWriter(Console.OpenStandardOutput(), Utf8Output.Encoding))
+                output.WriteLine(StatusLine.Line(payload));
+            var pane = Environment.GetEnvironmentVariable(TerminalEnvironment.PaneId);
+            var pipe = Environment.GetEnvironmentVariable(TerminalEnvironment.Pipe);
+            if (!string.IsNullOrEmpty(pane) && !string.IsNullOrEmpty(pipe)
+                && args is [_, var version, AgentKinds.Claude] && version == Protocol.Version.ToString())
+                Protocol.Send(pipe, StatusLine.Message(pane, payload), HookTime);
+        }
+        catch (Exception)
+        {
+            // The agent is never held up by its status line.
         }
         return 0;
     }

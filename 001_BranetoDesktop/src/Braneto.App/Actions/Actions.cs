@@ -164,6 +164,12 @@ internal static partial class Actions
   private static string Fill(string text, Func<string, string> value) =>
       Placeholder().Replace(text, m => ActionPlaceholders.All.Contains(m.Groups[1].Value) ? value(m.Groups[1].Value) : m.Value);
 
+  /// <summary>The placeholders the action's target and arguments name, each once — only the ones
+  /// <see cref="ActionPlaceholders"/> knows.</summary>
+  public static IEnumerable<string> PlaceholdersIn(ActionSetting action) =>
+      Placeholder().Matches(action.Target + " " + action.Arguments).Select(m => m.Groups[1].Value)
+          .Where(ActionPlaceholders.All.Contains).Distinct();
+
   /// <summary>A branch is a path within a repository, so its slashes stay slashes.</summary>
   private static string EncodeForUrl(string name, string value) =>
       name == ActionPlaceholders.Branch

@@ -1,7 +1,5 @@
 using System.IO.Pipes;
 using Braneto.Desktop.Services;
-using Braneto.Desktop.Terminals;
-using Braneto.Desktop.Update;
 
 namespace Braneto.Desktop.Features;
 

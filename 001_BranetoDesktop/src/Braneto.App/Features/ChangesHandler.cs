@@ -2,8 +2,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Braneto.Desktop.Messaging;
-using Braneto.Desktop.Messaging.FromPage;
-using Braneto.Desktop.Messaging.ToPage;
+using static Braneto.Desktop.Messaging.FromPage;
+using static Braneto.Desktop.Messaging.ToPage;
 using Braneto.Desktop.Services;
 using static Braneto.Desktop.Services.Storage;
 
@@ -21,7 +21,8 @@ internal sealed class ChangesHandler : IMessageHandler
         ISettingsStore settings,
         ChangeStore changes,
         ChangePreview preview,
-        TerminalSessions terminals)
+        TerminalSessions terminals,
+        AgentMonitor agents)
     {
         _page = page;
         _settings = settings;
@@ -31,6 +32,8 @@ internal sealed class ChangesHandler : IMessageHandler
         changes.Changed += id => Task.Run(() => PostList(id));
         terminals.Restarting += changes.Forget;
         terminals.Closed += changes.Forget;
+        agents.Edited += edit => changes.Edited(edit, settings.Current);
+        agents.Hooked += e => changes.Hooked(e, settings.Current);
         settings.Saved += change =>
         {
             if (change.Previous.Changes.Enabled && !change.Current.Changes.Enabled)

@@ -1,6 +1,5 @@
 using System.Text.Json.Nodes;
 using Braneto.Desktop.Messaging;
-using Braneto.Desktop.Terminals;
 using Braneto.Shared;
 
 namespace Braneto.Desktop.Features;
@@ -80,7 +79,7 @@ internal static class ClaudeToolLine
             "AskUserQuestion" => AnswersOf(details),
             _ => null,
         };
-        return new CompactLine(id, "tool", call.Subject, what, result ?? "done", Failed: false, Collapsible: true, Questions: call.Questions);
+        return new CompactLine(id, "tool", call.Subject, what, result ?? "done", Failed: false, Done: true, Questions: call.Questions);
     }
 
     /// <summary>The tool's own description of what it did, not a mirror of the terminal.</summary>
@@ -156,7 +155,7 @@ internal static class ClaudeToolLine
             ?.Select(a => a.Value.AsText())
             .OfType<string>()
             .ToList();
-        return answers is { Count: > 0 } ? CompactText.Cut(string.Join(", ", answers)) : null;
+        return answers is { Count: > 0 } ? CompactText.Cut(string.Join(", ", answers), CompactText.MaxSubject) : null;
     }
 
     private static string FirstQuestion(JsonObject? input) =>

@@ -1,8 +1,8 @@
 using System.Linq;
 using System.Threading.Tasks;
 using Braneto.Desktop.Messaging;
-using Braneto.Desktop.Messaging.FromPage;
-using Braneto.Desktop.Messaging.ToPage;
+using static Braneto.Desktop.Messaging.FromPage;
+using static Braneto.Desktop.Messaging.ToPage;
 using Braneto.Desktop.Services;
 using static Braneto.Desktop.Services.Storage;
 
@@ -31,8 +31,7 @@ internal sealed class GitHandler(
                 git.CheckRoot(m.Root),
                 new GitDiffTarget(m.Path ?? "", m.OldPath, m.Side ?? "", m.Hash),
                 maxBytes,
-                git,
-                text: true));
+                git));
         });
         router.On<GitViewLog>(m => Answer(m.RequestId, m.Remote, git => GitView.Log(
             git.CheckRoot(m.Root),
@@ -81,8 +80,7 @@ internal sealed class GitHandler(
             git)));
         router.On<GitViewSnapshots>(m => Answer(m.RequestId, m.Remote, true, git => GitSnapshots.List(
             git.CheckRoot(m.Root),
-            git,
-            withSize: true)));
+            git)));
         router.On<GitViewSnapshotRestore>(m => Answer(m.RequestId, m.Remote, true, git => GitSnapshots.Restore(
             git.CheckRoot(m.Root),
             m.Id,
@@ -165,7 +163,7 @@ internal sealed class GitHandler(
                 page.Post(new GitViewAnswered(requestId, null, null, null, true, ex.Message));
             }
             catch (BinaryFile) { page.Post(new GitViewAnswered(requestId, null, null, null, false, null, true)); }
-            catch (GitFailed ex)
+            catch (GitFailedException ex)
             {
                 // The page keeps its form and offers the retry itself.
                 var retry = action ? (GitRetry?)new GitSaidNo() : null;

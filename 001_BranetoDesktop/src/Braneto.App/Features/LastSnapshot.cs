@@ -1,4 +1,4 @@
-using Braneto.Desktop.Messaging.ToPage;
+using static Braneto.Desktop.Messaging.ToPage;
 using Braneto.Desktop.Platform;
 using Braneto.Desktop.Services;
 

@@ -1,8 +1,8 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Braneto.Desktop.Messaging;
-using Braneto.Desktop.Messaging.FromPage;
-using Braneto.Desktop.Messaging.ToPage;
+using static Braneto.Desktop.Messaging.FromPage;
+using static Braneto.Desktop.Messaging.ToPage;
 using Braneto.Desktop.Platform;
 using Braneto.Desktop.Services;
 using static Braneto.Desktop.Services.Storage;
@@ -35,7 +35,7 @@ internal sealed class LayoutHandler(PageChannel page, IFileDialogs dialogs) : IM
     private async Task ExportAsync(string name, JsonElement layout)
     {
         var (normalized, _) = WorkspaceLayout.Normalize(
-            (JsonObject?)JsonNode.Parse(layout.GetRawText()));
+            (JsonObject?)JsonNode.Parse(layout.GetRawText()), null);
         if (normalized is null)
         {
             page.Post(new LayoutError("This workspace has no terminals to write down."));

@@ -1,5 +1,5 @@
 using System.Text.Json;
-using Braneto.Desktop.Messaging.ToPage;
+using static Braneto.Desktop.Messaging.ToPage;
 using Braneto.Desktop.Platform;
 using Braneto.Desktop.Security;
 using Braneto.Desktop.Services;

@@ -1,5 +1,5 @@
 using Braneto.Desktop.Messaging;
-using Braneto.Desktop.Messaging.FromPage;
+using static Braneto.Desktop.Messaging.FromPage;
 using Braneto.Desktop.Services;
 using ToPage = Braneto.Desktop.Messaging.ToPage;
 

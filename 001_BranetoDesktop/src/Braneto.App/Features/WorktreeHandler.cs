@@ -1,7 +1,7 @@
 using System.Threading.Tasks;
 using Braneto.Desktop.Messaging;
-using Braneto.Desktop.Messaging.FromPage;
-using Braneto.Desktop.Messaging.ToPage;
+using static Braneto.Desktop.Messaging.FromPage;
+using static Braneto.Desktop.Messaging.ToPage;
 using Braneto.Desktop.Services;
 using static Braneto.Desktop.Services.Storage;
 

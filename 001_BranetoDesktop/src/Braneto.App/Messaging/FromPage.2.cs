@@ -4,12 +4,14 @@ namespace Braneto.Desktop.Messaging;
 /// Messages the page→host bridge understands. Each record carries the
 /// <c>type</c> string it is matched by.
 /// </summary>
-internal static class FromPage
+internal static partial class FromPage
 {
+#if LEFT_OUT // a copy: FromPage.OpenUrl is built from Braneto.Desktop/Messaging/FromPage.6.cs
     internal sealed record OpenUrl(string? Url) : IPageMessage
     {
         public static string Type => "open:url";
     }
+#endif
 
     internal sealed record OpenPath(string? Path = null) : IPageMessage
     {

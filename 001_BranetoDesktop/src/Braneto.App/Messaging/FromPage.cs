@@ -39,5 +39,7 @@ internal static partial class FromPage
 	// ============================================================
 
 	/// <summary>Associated PR of the root and its branch.</summary>
+#if LEFT_OUT // a copy: FromPage.GitHubPrFor is built from app/Braneto.Desktop/Messaging/FromPage.cs
 	internal sealed partial record GitHubPrFor(string? RequestId = null, string? Root = null, string? Branch = null) : IPageMessage;
+#endif
 }

@@ -57,7 +57,7 @@ internal static partial class ToPage
         public static string Type => "history:overLimit";
     }
 
-    internal sealed record NotepadSaved(string RequestId, string Path, string? Error = null) : IHostMessage
+    internal sealed partial record NotepadSaved(string RequestId, string Path, string? Error = null) : IHostMessage
     {
         /// <summary>Message type string ("notepad:saved").</summary>
         public static string Type => "notepad:saved";

@@ -55,10 +55,12 @@ internal static partial class ToPage
     }
 
     /// <summary>The settled update state, pushed to the page after a check finishes.</summary>
+#if LEFT_OUT // a copy: ToPage.UpdateStatus is built from Braneto.cs/src/Braneto.Desktop/Messaging/ToPage.cs
     internal sealed partial record UpdateStatus(
         string Current,
         long? CheckedAt,
         bool Failed,
         UpdateAvailable? Available,
         UpdateProgress? Progress) : IHostMessage;
+#endif
 }

@@ -35,6 +35,8 @@ internal static partial class ToPage {
 
 		public void Deconstruct (out string Id, out string State, out string Event, out string Tool, out string Message, out string Reason, out string Session, out string Target, out string Folder, out string Prompt, out string Agent) { Id = this.Id; State = this.State; Event = this.Event; Tool = this.Tool; Message = this.Message; Reason = this.Reason; Session = this.Session; Target = this.Target; Folder = this.Folder; Prompt = this.Prompt; Agent = this.Agent; }
 	}
+#if LEFT_OUT // a copy: ToPage.SubagentRow is built from Braneto.Desktop/Messaging/ToPage.cs
 	internal sealed partial record SubagentRow (string Id, string Event, string AgentId, string AgentType, string ToolUseId, string Description, string SubagentType, bool Background, string LaunchedId, string Tool, string Target, string Message, string Session) : IHostMessage {
 	}
+#endif
 }

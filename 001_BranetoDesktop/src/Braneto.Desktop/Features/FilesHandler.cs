@@ -8,8 +8,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Braneto.Desktop.Messaging;
-using Braneto.Desktop.Messaging.FromPage;
-using Braneto.Desktop.Messaging.ToPage;
+using static Braneto.Desktop.Messaging.FromPage;
+using static Braneto.Desktop.Messaging.ToPage;
 using Braneto.Desktop.Platform;
 using Braneto.Desktop.Services;
 
@@ -108,7 +108,7 @@ internal sealed class FilesHandler(PageChannel page, Sftp sftp, FileCopies copie
         {
             string? server = ServerOf(terminal);
             string folder;
-            List<FolderEntry> entries;
+            IReadOnlyList<FolderEntry> entries;
             if (server is null) (folder, entries) = LocalFiles.List(path);
             else (folder, entries) = sftp.List(server, path);
             return HostMessage.Json(new FilesListing(requestId, folder, entries), PageChannel.Json);

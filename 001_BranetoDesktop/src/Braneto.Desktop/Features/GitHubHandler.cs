@@ -1,8 +1,8 @@
 using System;
 using System.Threading.Tasks;
 using Braneto.Desktop.Messaging;
-using Braneto.Desktop.Messaging.FromPage;
-using Braneto.Desktop.Messaging.ToPage;
+using static Braneto.Desktop.Messaging.FromPage;
+using static Braneto.Desktop.Messaging.ToPage;
 using Braneto.Desktop.Services;
 
 namespace Braneto.Desktop.Features;
@@ -32,7 +32,7 @@ internal sealed partial class GitHubHandler(PageChannel page, IGitHub github) : 
     {
         router.On<GitHubRuns>(m => Answer(m.RequestId, () => github.Runs(LocalRoot(m.Remote, m.Root), m.Branch)));
         router.On<GitHubRunJobs>(m => Answer(m.RequestId, () => github.RunJobs(LocalRoot(m.Remote, m.Root), m.RunId)));
-        router.On<GitHubFailedLog>(m => Answer(m.RequestId, () => github.FailedLog(LocalRoot(m.Remote, m.Root), m.RunId, m.JobId)));
+        router.On<FromPage.GitHubFailedLog>(m => Answer(m.RequestId, () => github.FailedLog(LocalRoot(m.Remote, m.Root), m.RunId, m.JobId)));
         router.On<GitHubRerunFailed>(m => Answer(m.RequestId, () => { github.RerunFailed(LocalRoot(m.Remote, m.Root), m.RunId); return null; }));
     }
 

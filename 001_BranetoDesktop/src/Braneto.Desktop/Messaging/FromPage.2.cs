@@ -37,7 +37,7 @@ internal static partial class FromPage
         string? Remote = null,
         string? Root = null,
         int Skip = 0,
-        int Limit = DefaultLimit,
+        int Limit = GitViewLog.DefaultLimit,
         string? Ref = null,
         bool All = false,
         string? Path = null) : IPageMessage

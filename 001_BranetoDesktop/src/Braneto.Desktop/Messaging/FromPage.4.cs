@@ -6,10 +6,12 @@ internal static partial class FromPage
 {
     /// <param name="Group">Which tab is being saved. One of <c>profiles</c>, <c>advanced</c>, <c>defaults</c>, <c>notifications</c>, <c>shortcuts</c>, <c>updates</c>.</param>
     /// <param name="Values">Group-shaped values. Structure depends on <paramref name="Group"/>.</param>
+#if LEFT_OUT // a copy: FromPage.SettingsSave is built from FromPage.3.cs
     internal sealed record SettingsSave(string Group, JsonElement Values) : IPageMessage
     {
         public static string Type => "settings:save";
     }
+#endif
 
     /// <summary>Ask the host to re-read profiles.yml from disk and rebuild the side panel + dropdown.</summary>
     internal sealed record ProfilesRefresh() : IPageMessage

@@ -1,6 +1,6 @@
 using System.Text.Json;
-using Braneto.Desktop.Messaging.FromPage;
-using Braneto.Desktop.Messaging.ToPage;
+using static Braneto.Desktop.Messaging.FromPage;
+using static Braneto.Desktop.Messaging.ToPage;
 using Braneto.Desktop.Platform;
 using Braneto.Desktop.Services;
 
@@ -21,4 +21,12 @@ internal static class HostMessage
     /// <summary>The property carrying a message's type name.</summary>
     public const string TypeProperty = "type";
     private const string EmptyObject = "{}";
+
+    /// <summary>The message as JSON, its type first: <c>{"type":T.Type, ...its fields}</c>.</summary>
+    public static string Json<T>(T message, JsonSerializerOptions options) where T : IHostMessage
+    {
+        var body = JsonSerializer.Serialize(message, options);
+        var type = "{" + JsonSerializer.Serialize(TypeProperty) + ":" + JsonSerializer.Serialize(T.Type);
+        return body == EmptyObject ? type + "}" : type + "," + body[1..];
+    }
 }

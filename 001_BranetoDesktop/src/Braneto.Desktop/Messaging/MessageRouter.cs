@@ -33,6 +33,14 @@ internal sealed partial class MessageRouter
         On<T>((T message, IReadOnlyList<string> files) => { handle(message); });
     }
 
+    // The handler is given the message, read as T, and the files it carries (null when none).
+    // A type has one handler: a second one is a mistake, found at start.
+    public void On<T>(Action<T, IReadOnlyList<string>> handle) where T : IPageMessage
+    {
+        if (!_handlers.TryAdd(T.Type, (message, files) => handle(message.Deserialize<T>(_options)!, files)))
+            throw new InvalidOperationException($"Two handlers take the page's {T.Type} message.");
+    }
+
     // Run the handler for this message's type; false when nothing listens for it. A reader that
     // doesn't match the message that arrived is reported to stderr rather than thrown.
     public bool Dispatch(JsonElement message, IReadOnlyList<string> files)

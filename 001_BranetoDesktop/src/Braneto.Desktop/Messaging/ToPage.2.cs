@@ -81,9 +81,11 @@ internal static partial class ToPage
     }
 
     /// <summary>New screen content for a session — <see cref="Reset" /> first repaints it whole.</summary>
+#if LEFT_OUT // a copy: ToPage.CompactLines is built from desktop/Messaging/ToPage.cs
     internal sealed record CompactLines(string Id, string Session, IReadOnlyList<CompactLine> Lines, bool Reset)
         : IHostMessage
     {
         public static string Type => "compact:lines";
     }
+#endif
 }

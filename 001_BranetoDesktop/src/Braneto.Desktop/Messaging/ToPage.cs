@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Braneto.Desktop.Backends.Claude;
 using Braneto.Desktop.Backends.Codex;
 namespace Braneto.Desktop.Messaging;
 /// <summary>

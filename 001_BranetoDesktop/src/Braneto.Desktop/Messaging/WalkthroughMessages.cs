@@ -2,8 +2,9 @@ using System.Text.Json.Nodes;
 
 namespace Braneto.Desktop.Messaging;
 
+#if LEFT_OUT // page messages that no handler takes and that repeat other wire types
 // ---- page → host ----
-internal static class FromPage {
+internal static partial class FromPage {
     internal sealed record GetRepos(string? RequestId) : IPageMessage {
         public static string Type => "gitview:getRepos";
     }
@@ -53,9 +54,11 @@ internal static class FromPage {
         public static string Type => "terminal:openLink";
     }
 }
+#endif
 
 // ---- host → page ----
-internal static class ToPage {
+internal static partial class ToPage {
+#if LEFT_OUT // a copy: ToPage.ChangesDiffed is built from desktop/host/Features/Pair/ToPage.cs
     internal sealed record ChangesDiffed(
         string RequestId,
         IReadOnlyList<int[]> Ops,
@@ -64,6 +67,7 @@ internal static class ToPage {
     ) : IHostMessage {
         public static string Type => "changes:diffed";
     }
+#endif
 
     internal sealed record PreviewFileChanged(string Path, bool Exists) : IHostMessage {
         public static string Type => "preview:fileChanged";

@@ -1,6 +1,6 @@
 using System.Text.Json;
-using Braneto.Desktop.Messaging.FromPage;
-using Braneto.Desktop.Messaging.ToPage;
+using static Braneto.Desktop.Messaging.FromPage;
+using static Braneto.Desktop.Messaging.ToPage;
 using Braneto.Desktop.Services;
 
 namespace Braneto.Desktop.Platform;
@@ -16,3 +16,6 @@ internal interface IClipboardWatch
     /// <summary>Begins watching for copies.</summary>
     void Start();
 }
+
+/// <summary>What was copied: its text, and what kind of thing it is where the clipboard says.</summary>
+internal sealed record ClipboardContent(string Text, string? Kind = null);

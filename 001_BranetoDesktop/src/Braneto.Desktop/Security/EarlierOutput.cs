@@ -4,7 +4,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
-using Braneto.Desktop.History;
 using Braneto.Desktop.Security;
 
 namespace Braneto.Desktop;
@@ -33,7 +32,7 @@ internal sealed partial class EarlierOutput
     /// <summary>Marks the lines skipped between two snippets.</summary>
     public const string Gap = "⋯";
 
-    private readonly Security.Vault vault;
+    private readonly Vault vault;
 
     /// <summary>
     /// The buffer mirror AND the file behind it are changed under one gate.
@@ -43,7 +42,7 @@ internal sealed partial class EarlierOutput
     /// <summary>Mirror of what's on disk, so a search or a tail doesn't decrypt the file again.</summary>
     private readonly Dictionary<string, List<string>> _read = new(StringComparer.Ordinal);
 
-    public EarlierOutput(Security.Vault vault) => this.vault = vault;
+    public EarlierOutput(Vault vault) => this.vault = vault;
 
     private string Folder => Path.Combine(vault.HistoryDirectory, FolderName);
     private byte[] Key => vault.Key ?? throw new InvalidOperationException("History is locked.");

@@ -61,7 +61,7 @@ internal sealed class ShellWatch : IDisposable
     private void NoteHome(string claudes)
     {
         try { foreach (DirectoryInfo d in new DirectoryInfo(claudes).EnumerateDirectories().Take(5000)) _homeDirs.Add(d.FullName); _home = claudes; }
-        catch (Exception error) when (error.IsFileError() || error is ArgumentException) { }
+        catch (Exception error) when (Storage.IsFileError(error) || error is ArgumentException) { }
     }
 
     private void Watch(string folder, bool subfolders, bool copy, CopyBudget budget)
@@ -87,7 +87,7 @@ internal sealed class ShellWatch : IDisposable
             watcher.EnableRaisingEvents = true;
             _watchers.Add(watcher);
         }
-        catch (Exception error) when (error.IsFileError() || error is ArgumentException) { }
+        catch (Exception error) when (Storage.IsFileError(error) || error is ArgumentException) { }
     }
 
     private bool TryCopy(FileInfo info, CopyBudget budget)
@@ -124,7 +124,7 @@ internal sealed class ShellWatch : IDisposable
                     else if (was.Size != info.Length || was.Written != info.LastWriteTimeUtc)
                         found.TryAdd(info.FullName, false);
             }
-            catch (Exception error) when (error.IsFileError()) { }
+            catch (Exception error) when (Storage.IsFileError(error)) { }
         foreach (KeyValuePair<string, (long Size, DateTime Written)> then in _before)
             if (!found.ContainsKey(then.Key) && new FileInfo(then.Key) is { Exists: true } now)
                 if (then.Value.Size != now.Length || then.Value.Written != now.LastWriteTimeUtc)
@@ -166,7 +166,7 @@ internal sealed class ShellWatch : IDisposable
                 foreach (FileInfo info in new DirectoryInfo(folder).EnumerateFiles().Take(5000))
                     if (info.LastWriteTimeUtc >= Started) found.TryAdd(info.FullName, false);
             }
-            catch (Exception error) when (error.IsFileError()) { }
+            catch (Exception error) when (Storage.IsFileError(error)) { }
     }
 
     private List<string> MadeFolders()
@@ -178,7 +178,7 @@ internal sealed class ShellWatch : IDisposable
                 made.AddRange(new DirectoryInfo(_home).EnumerateDirectories().Take(5000).Select(d => d.FullName)
                     .Where(d => !_homeDirs.Contains(d)));
             }
-            catch (Exception error) when (error.IsFileError()) { }
+            catch (Exception error) when (Storage.IsFileError(error)) { }
         return made;
     }
 

@@ -1,5 +1,4 @@
 using Braneto.Desktop.Services;
-using Braneto.Desktop.Windows;
 
 namespace Braneto.Desktop;
 

@@ -2,6 +2,7 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using Braneto.Desktop.Security;
 
 namespace Braneto.Desktop;
 

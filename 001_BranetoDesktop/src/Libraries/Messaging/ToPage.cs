@@ -9,14 +9,16 @@ namespace Braneto.Desktop.Messaging;
 /// sending an object with <c>{ type, ...fields }</c> over the message channel.
 /// A new feature adds its own messages here, or nests its own namespace.
 /// </summary>
-internal static class ToPage
+internal static partial class ToPage
 {
     /// <summary>A worktree operation failed (create, remove, or a pre/post_task hook).</summary>
+#if LEFT_OUT // a copy: ToPage.WorktreeFailed is built from Braneto.Desktop/Messaging/WalkthroughMessages.cs
     internal sealed record WorktreeFailed(string RequestId, string Message) : IHostMessage
     {
         public static string Type => "worktree:reply";
         public bool Ok => false;
     }
+#endif
 
     /// <summary>The host's prompts, read from the project's <c>prompts/</c>
     /// directory, plus any steps discovered alongside them (e.g. a
@@ -88,10 +90,10 @@ internal static class ToPage
     }
 
     internal sealed record ScheduleEnded(
-        string RequestId,
-        int? Exit,
-        string? Tab,
-        bool Skipped,
+        string RunId,
+        int? ExitCode,
+        string? Output,
+        bool Stopped,
         string? Error) : IHostMessage
     {
         public static string Type => "schedule:ended";

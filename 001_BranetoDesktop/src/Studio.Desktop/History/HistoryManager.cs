@@ -5,8 +5,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Braneto.Desktop.Security;
 using Braneto.Desktop.Services;
-using Braneto.Desktop.Sessions;
-using Braneto.Desktop.Terminals;
 using Braneto.Shared;
 
 namespace Braneto.Desktop;

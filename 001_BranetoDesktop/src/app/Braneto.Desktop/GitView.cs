@@ -128,7 +128,7 @@ internal static partial class GitView
             [.. result?.Runs.Select(r => new[] { r.Kind, r.Count })
                 ?? [] ],
             result?.Added ?? 0, result?.Removed ?? 0, result?.EolOnly ?? false,
-            before.Size, after.Size, ended: ended);
+            before.Size, after.Size, 0, "git", ended, null);
     }
 
     // Object:        Reads one blob, checking its size first so a huge file is

@@ -7,7 +7,7 @@ namespace Braneto.Desktop.Messaging;
 /// </summary>
 internal static partial class ToPage
 {
-    internal sealed partial record CompactLines(string Id, string Session, IReadOnlyList<CompactLine> Lines, bool Reset = false)
+    internal sealed partial record CompactLines(string Id, string Session, IReadOnlyList<CompactLine> Lines, bool All = false)
         : IHostMessage
     {
         public static string Type => "compact:lines";
@@ -53,7 +53,7 @@ internal static partial class ToPage
         public static string Type => "forward:all";
     }
 
-    internal sealed record EarlierFound(string RequestId, IReadOnlyList<EarlierHit> Hits) : IHostMessage
+    internal sealed partial record EarlierFound(string RequestId, IReadOnlyList<EarlierHit> Hits) : IHostMessage
     {
         public static string Type => "earlier:found";
     }

@@ -1,8 +1,8 @@
 using System.Linq;
 using System.IO;
 using Braneto.Desktop.Messaging;
-using Braneto.Desktop.Messaging.FromPage;
-using Braneto.Desktop.Messaging.ToPage;
+using static Braneto.Desktop.Messaging.FromPage;
+using static Braneto.Desktop.Messaging.ToPage;
 using Braneto.Desktop.Platform;
 using Braneto.Desktop.Security;
 using Braneto.Desktop.Services;
@@ -43,7 +43,7 @@ internal sealed class HistoryManageHandler(PageChannel page, Vault vault, Histor
       if (vault.IsLocked) { page.Post(new HistoryExported(m.RequestId, null, Locked)); return; }
 
       var file = await dialogs.PickZipToSaveAsync($"braneto-history-{DateTime.Now:yyyy-MM-dd}.zip").ConfigureAwait(false);
-      if (file is null) { page.Post(new HistoryExported(m.RequestId, null)); return; } // cancelled
+      if (file is null) { page.Post(new HistoryExported(m.RequestId, null, null)); return; } // cancelled
 
       string error = null;
       await Task.Run(() =>

@@ -1,5 +1,5 @@
 using Braneto.Desktop.Messaging;
-using Braneto.Desktop.Messaging.ToPage;
+using static Braneto.Desktop.Messaging.ToPage;
 using Braneto.Desktop.Security;
 using Braneto.Desktop.Services;
 

@@ -1,4 +1,4 @@
-using Braneto.Desktop.Messaging.FromPage;
+using static Braneto.Desktop.Messaging.FromPage;
 
 namespace Braneto.Desktop.Platform;
 

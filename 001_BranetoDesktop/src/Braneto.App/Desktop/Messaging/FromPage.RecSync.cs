@@ -5,7 +5,7 @@ namespace Braneto.Desktop.Messaging;
 internal static partial class FromPage
 {
   // Recordings.
-  internal sealed record RecStart(string Id = "", int Cols = DefaultCols, int Rows = DefaultRows,
+  internal sealed record RecStart(string Id = "", int Cols = RecStart.DefaultCols, int Rows = RecStart.DefaultRows,
     string? Title = null, string? Seed = null) : IPageMessage
   {
     public const int DefaultCols = 80;
@@ -44,7 +44,7 @@ internal static partial class FromPage
     public static string Type => "log:start";
   }
 
-  internal sealed record LogLines(string Id = "", IReadOnlyList<string>? Lines = null) : IPageMessage
+  internal sealed partial record LogLines(string Id = "", IReadOnlyList<string>? Lines = null) : IPageMessage
   {
     public static string Type => "log:lines";
   }

@@ -1,16 +1,17 @@
 using System.Collections.Generic;
 using System.Text.Json;
-using Braneto.Desktop.Changes;
 using Braneto.Desktop;
 
 namespace Braneto.Desktop.Messaging;
 
 internal static partial class FromPage
 {
+#if LEFT_OUT // a copy: FromPage.LayoutExport, the one with a nullable Name, is built from packages/braneto/src/Braneto.Desktop/Messaging/FromPage.cs
     internal sealed record LayoutExport(string Name, JsonElement Layout) : IPageMessage
     {
         public static string Type => "layout:export";
     }
+#endif
 
     internal sealed record LayoutImport() : IPageMessage
     {
@@ -63,7 +64,9 @@ internal static partial class FromPage
         public static string Type => "changes:resolve";
     }
 
+#if LEFT_OUT // a copy: FromPage.GitFolders, the one with a Type, is built from Braneto.Desktop/Messaging/FromPage.2.cs
     internal sealed record GitFolders(IReadOnlyList<string> Folders = null, bool Force = false) : IPageMessage
     {
     }
+#endif
 }

@@ -79,7 +79,7 @@ internal static class GitOutput
                    f[(int)CommitField.Author],
                    f[(int)CommitField.AuthorDate], f[(int)CommitField.Committer],
                    f[(int)CommitField.CommitDate], f[(int)CommitField.Message].TrimEnd(),
-                   Array.Empty<GitCommitFile>(), 0, Complete: true);
+                   Array.Empty<GitCommitFile>(), 0, Counted: true);
     }
 
     /// <summary>Paths and statuses from --name-status, line counts from --numstat.</summary>

@@ -1,6 +1,6 @@
 using System.Text;
 using Braneto.Desktop.Messaging;
-using Braneto.Desktop.Messaging.ToPage;
+using static Braneto.Desktop.Messaging.ToPage;
 using Braneto.Desktop.Services;
 using YamlDotNet.Serialization;
 

@@ -6,8 +6,8 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Braneto.Desktop.Messaging;
-using Braneto.Desktop.Messaging.FromPage;
-using Braneto.Desktop.Messaging.ToPage;
+using static Braneto.Desktop.Messaging.FromPage;
+using static Braneto.Desktop.Messaging.ToPage;
 using Braneto.Desktop.Phone;
 using Braneto.Desktop.Services;
 using Braneto.Shared;
@@ -64,7 +64,7 @@ internal sealed partial class RemotePcsHandler : IMessageHandler, IStartable, ID
         router.On<PcUnwatch>(m => Unwatch(m.Tab));
         router.On<PcInput>(InputAsync);
         router.On<PcManage>(ManageAsync);
-        router.On<PcPrompts>(PromptsAsync);
+        router.On<FromPage.PcPrompts>(PromptsAsync);
         router.On<PcRefresh>(m => SendTo(m.Tab, new JsonObject { ["op"] = "refresh" }));
         router.On<PcSize>(m => SendTo(m.Tab, new JsonObject { ["op"] = "size", ["cols"] = m.Cols, ["rows"] = m.Rows }));
     }
@@ -329,7 +329,7 @@ internal sealed partial class RemotePcsHandler : IMessageHandler, IStartable, ID
     /// The agent prompts the open terminal on the other computer is using
     /// right now, asked of that computer itself.
     /// </summary>
-    private async Task PromptsAsync(PcPrompts m)
+    private async Task PromptsAsync(FromPage.PcPrompts m)
     {
         if (!_watches.TryGetValue(m.Tab, out var watch))
         {

@@ -1,7 +1,7 @@
 using System.Text.Json.Nodes;
 using Braneto.Desktop.Features;
 using Braneto.Desktop.Services;
-using Braneto.Desktop.Messaging.ToPage;
+using static Braneto.Desktop.Messaging.ToPage;
 using Braneto.Shared;
 
 namespace Braneto.Desktop.Phone;

@@ -1,15 +1,14 @@
 using System;
 using System.Text.Json;
-using Braneto.Desktop.Compact;
-using Braneto.Desktop.Resources;
-using Braneto.Desktop.Sidebars;
 namespace Braneto.Desktop.Messaging;
 
 /// <summary>inbound messages from the Web UI page (mirrors <c>ui/src/app-types.ts</c>). <see cref="IPageMessage.Type"/> strings match the TS side and must not drift.</summary>
 internal static partial class FromPage {
 
+#if LEFT_OUT // a copy: FromPage.ClipCopied is built from libs/Application/Messaging/FromPage.cs
     internal sealed partial record ClipCopied : IPageMessage {
         public static new string Type => "clip:copied"; }
+#endif
 
     /// <summary>0.1.6 F-5.1: snapshot request; Web UI re-renders immediately.</summary>
     internal sealed record ClipList : IPageMessage {

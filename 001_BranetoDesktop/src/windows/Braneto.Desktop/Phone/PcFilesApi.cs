@@ -56,6 +56,49 @@ internal sealed class PcFilesApi
         };
     }
 
+    // A copy from another computer (RemotePcFiles.PutAsync): one zip, refused before any of it is
+    // read, then received into a temporary folder, unpacked there and copied to its place.
+    public async Task<PhoneReply> UploadAsync(PhoneRequest request, Stream stream, CancellationToken cancel)
+    {
+        if (!bmv.Current.Phone.AllowTyping)
+        {
+            return Error(Refused);
+        }
+        var pane = request.Headers.GetValueOrDefault("X-Braneto-Pane");
+        var dir = request.Headers.GetValueOrDefault("X-Braneto-Dir") is { } sentDir ? PcFiles.Decode(sentDir) : null;
+        var name = request.Headers.GetValueOrDefault("X-Braneto-Name") is { } sentName ? PcFiles.Decode(sentName) : "";
+        if (string.IsNullOrEmpty(pane) || string.IsNullOrEmpty(dir) || !FilesHandler.IsFileName(name)
+            || !long.TryParse(request.Headers.GetValueOrDefault("Content-Length"), out var length)
+            || length is < 0 or > MaxUpload)
+        {
+            return new PhoneReply(HttpStatusCode.BadRequest, "text/plain", System.Array.Empty<byte>(), "");
+        }
+
+        using var zipRoom = DiskBudget.Shared.TryReserve(Path.GetTempPath(), length);
+        if (zipRoom == null)
+        {
+            return Error(NoRoom);
+        }
+        var temp = Directory.CreateTempSubdirectory(TempPrefix).FullName;
+        try
+        {
+            var zip = Path.Combine(temp, "item.zip");
+            await Receive(request.Body, stream, length, zip, cancel).ConfigureAwait(false);
+            try
+            {
+                return await PlaceAsync(temp, zip, (pane, dir, name), cancel).ConfigureAwait(false);
+            }
+            catch (Exception ex) when (ex is IOException or InvalidDataException)
+            {
+                return Error(ex.Message);
+            }
+        }
+        finally
+        {
+            Directory.Delete(temp, true);
+        }
+    }
+
     private async Task<PhoneReply> PlaceAsync(string temp, string zip,
         (string Pane, string To, string Item) to, CancellationToken cancel)
     {

@@ -1,5 +1,5 @@
 using Photino.NET;
-using Braneto.Desktop.Messaging.FromPage;
+using static Braneto.Desktop.Messaging.FromPage;
 using Braneto.Desktop.Platform;
 
 namespace Braneto.Linux;

@@ -53,6 +53,26 @@ internal static class SettingsFile
 
     private static AppSettings Defaults() => new AppSettings().Normalize();
 
+    /// <summary>Whether the file's retired assistant group chose Anthropic. A missing or unreadable file didn't.</summary>
+    public static bool NamesAnthropicAssistant(string? path)
+    {
+        path ??= DefaultPath;
+
+        try
+        {
+            return File.Exists(path)
+                && JsonNode.Parse(File.ReadAllText(path)) is JsonObject root
+                && root[RetiredAssistant.Group] is JsonObject group
+                && group[RetiredAssistant.Provider] is JsonValue provider
+                && provider.TryGetValue<string>(out var name)
+                && name == RetiredAssistant.Anthropic;
+        }
+        catch (Exception ex) when (Services.Storage.IsFileError(ex) || ex is JsonException)
+        {
+            return false;
+        }
+    }
+
     /// <summary>Writes the settings atomically, creating the folder first.</summary>
     public static void Save(AppSettings settings, string? path = null)
     {

@@ -1,5 +1,4 @@
 using System.Text.Json.Nodes;
-using Braneto.Desktop.Hypermedia;
 
 namespace Braneto.Desktop.Messaging;
 

@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using Braneto.Desktop.Hosting.Files;
-using Braneto.Desktop.Hosting.Git;
 
 namespace Braneto.Desktop.Messaging;
 

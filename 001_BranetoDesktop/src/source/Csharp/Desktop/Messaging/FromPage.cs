@@ -8,7 +8,9 @@ namespace Braneto.Desktop.Messaging;
 internal static partial class FromPage
 {
     /// <summary>Terminal session management.</summary>
+#if LEFT_OUT // a copy: FromPage.PcManage is built from Braneto.Desktop.Messaging/FromPage/PcManage.cs
     internal sealed partial record PcManage(string RequestId, string Id, JsonElement Args) : IPageMessage;
+#endif
     internal sealed record PcRemove(string Id = "") : IPageMessage
     {
         public static string Type => "pc:remove";
@@ -46,5 +48,7 @@ internal static partial class FromPage
     {
         public static string Type => "schedule:keep";
     }
+#if LEFT_OUT // a copy: FromPage.ScheduleSaveFile is built from Braneto.App/Desktop/Messaging/FromPage.Assistant.cs
     internal sealed partial record ScheduleSaveFile(string RunId = "", string Path = "", string Text = "") : IPageMessage;
+#endif
 }

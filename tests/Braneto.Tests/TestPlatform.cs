@@ -1,0 +1,111 @@
+using System.Runtime.CompilerServices;
+using System.Text.Json;
+using Braneto.Desktop;
+using Braneto.Desktop.Messaging;
+using Braneto.Desktop.Platform;
+using Braneto.Desktop.Services;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Braneto.Tests;
+
+/// <summary>The platform a test runs the desktop on: what the host posts is kept, and a file dialog answers what the test set.</summary>
+internal sealed class TestPlatform : IPageSink, IAppWindow, IFileDialogs, IDesktopShell, INotifier, ISystemProcesses, ISignInStart,
+    ISystemTheme, ICredentialStore, IFontCatalog, IAudioOutputs, IUpdateInstaller
+{
+    [ModuleInitializer]
+    internal static void UseOwnDataFolder() =>
+        Environment.SetEnvironmentVariable("BRANETO_DATA_DIR", Path.Combine(Path.GetTempPath(), "braneto-tests-" + Environment.ProcessId));
+
+    private readonly List<JsonElement> _posted = [];
+    private readonly Dictionary<string, string> _secrets = [];
+
+    /// <summary>What the next file dialog answers; null is a cancel.</summary>
+    public string? Picked { get; set; }
+    public int DialogsAsked { get; private set; }
+
+    public void Send(string json) { lock (_posted) _posted.Add(JsonDocument.Parse(json).RootElement.Clone()); }
+
+    /// <summary>Waits for the first message of that type the host posts after <paramref name="after"/> others.</summary>
+    public JsonElement WaitFor(string type, Func<JsonElement, bool>? where = null, int after = 0)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(20);
+        while (true)
+        {
+            lock (_posted)
+            {
+                var found = _posted.Skip(after).Where(m => m.GetProperty("type").GetString() == type && (where?.Invoke(m) ?? true)).ToList();
+                if (found.Count > 0) return found[0];
+            }
+            if (DateTime.UtcNow > deadline) throw new TimeoutException($"The host never posted {type}.");
+            Thread.Sleep(20);
+        }
+    }
+
+    public string StartFolder => Path.GetTempPath();
+    public void BringToFront() { }
+    public void Act(FromPage.Window action) { }
+    public void CloseNow() { }
+    public void Quit() { }
+    public void ShowBadge(int count) { }
+    public void PageReady() { }
+    public Task<string> CapturePageAsync() => Task.FromResult("");
+    public void ShowDragPicture(FromPage.DragPicture picture) { }
+
+    private Task<string?> Pick() { DialogsAsked++; return Task.FromResult(Picked); }
+    public Task<string?> PickFolderAsync(string title, string initial, string? over = null) => Pick();
+    public Task<string?> PickLayoutToSaveAsync(string fileName) => Pick();
+    public Task<string?> PickLayoutToOpenAsync() => Pick();
+    public Task<string?> PickZipToSaveAsync(string fileName) => Pick();
+    public Task<string?> PickTextToSaveAsync(string fileName, string folder) => Pick();
+    public Task<string?> PickTextToOpenAsync() => Pick();
+    public Task<IReadOnlyList<string>> PickFilesAsync(string title) => Task.FromResult<IReadOnlyList<string>>(Picked is null ? [] : [Picked]);
+
+    public void OpenFolder(string folder) { }
+    public void RevealFile(string file) { }
+    public void OpenFile(string file) { }
+    public void Trash(string path) => File.Delete(path);
+    public string DownloadsFolder => Path.GetTempPath();
+    public void OpenUrl(Uri url) { }
+
+    public event Action<string>? Clicked;
+    public void Notify(string terminal, string title, string body) { }
+    public void Withdraw(string terminal) { }
+
+    public IReadOnlyDictionary<string, int[]> TerminalPorts(IReadOnlyDictionary<string, int> sessionPids) => new Dictionary<string, int[]>();
+    public bool IsBrowserEngine(ProcessEntry process) => false;
+    public void Set(bool wanted, string hostExe) { }
+    public bool PrefersLight => false;
+
+    public string Name => "test";
+    public bool IsAvailable => true;
+    public void Save(string target, string user, string secret, string comment) => _secrets[target] = secret;
+    public bool Exists(string target) => _secrets.ContainsKey(target);
+    public void Delete(string target) => _secrets.Remove(target);
+    public string Read(string target) => _secrets[target];
+
+    public InstalledFonts Read() => new([], [], []);
+    public Task<IReadOnlyList<ToPage.AudioOutput>> ListAsync() => Task.FromResult<IReadOnlyList<ToPage.AudioOutput>>([]);
+    public void Play(string file, double volume, string device) { }
+
+    public bool EndsKeptShells => false;
+    public Task<UpdateInstallResult> InstallAsync(string file, CancellationToken cancel) => Task.FromResult(UpdateInstallResult.Failed("not here"));
+
+    /// <summary>The desktop's services as the programs compose them, on this platform, started.</summary>
+    public PageHost Start()
+    {
+        var provider = new ServiceCollection()
+            .AddBraneto()
+            .AddPlatform(this)
+            .AddSingleton<ICredentialStore>(this)
+            .AddSingleton<IFontCatalog>(this)
+            .AddSingleton<IAudioOutputs>(this)
+            .AddSingleton<IUpdateInstaller>(this)
+            .BuildServiceProvider();
+        var host = provider.GetRequiredService<PageHost>();
+        host.Start();
+        return host;
+    }
+
+    /// <summary>A message from the page, as JSON.</summary>
+    public static JsonElement Message(object message) => JsonSerializer.SerializeToElement(message);
+}
