@@ -1,5 +1,4 @@
 using System.Text.Json;
-using static Braneto.Desktop.Messaging.FromPage;
 using static Braneto.Desktop.Messaging.ToPage;
 using Braneto.Desktop.Platform;
 using Braneto.Desktop.Services;

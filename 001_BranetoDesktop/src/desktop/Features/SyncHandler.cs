@@ -1,6 +1,5 @@
 using Braneto.Desktop.Messaging;
 using static Braneto.Desktop.Messaging.FromPage;
-using static Braneto.Desktop.Messaging.ToPage;
 using Braneto.Desktop.Security;
 using Braneto.Desktop.Services;
 
