@@ -118,6 +118,8 @@ public partial class MainWindow : System.Windows.Window
             .AddSingleton<ICredentialStore, WindowsCredentialStore>()
             .AddSingleton<Platform.IFontCatalog, WindowsFonts>()
             .AddSingleton<IUpdateInstaller, WindowsUpdateInstaller>()
+            .AddSingleton<IAudioOutputs, WindowsAudio>()
+            .AddSingleton<IClipboardWatch, WindowsClipboard>()
             .BuildServiceProvider();
         _settings = _services.GetRequiredService<ISettingsStore>();
         _channel = _services.GetRequiredService<PageChannel>();
@@ -454,6 +456,25 @@ sealed class Notifications
         var log = Environment.GetEnvironmentVariable("BRANETO_TOAST_LOG");
         _log = log is { Length: > 0 } ? log : null;
         _activated = activated;
+    }
+
+    /// <summary>Shows the terminal's toast, in place of the one it showed before; a click on it
+    /// names the terminal to <c>activated</c>.</summary>
+    public void Show(string terminal, string title, string body)
+    {
+        if (_log is not null)
+        {
+            File.AppendAllText(_log, System.Text.Json.JsonSerializer.Serialize(new LoggedToast(terminal, title, body)) + Environment.NewLine);
+            return;
+        }
+        var toast = new Windows.UI.Notifications.ToastNotification(ToastXml(terminal, title, body))
+        {
+            Tag = Tag(terminal),
+            Group = Group,
+        };
+        toast.Activated += (_, _) => _activated(terminal);
+        _shown[terminal] = toast;
+        (_notifier ??= CreateNotifier()).Show(toast);
     }
 
     /// <summary>Takes the toast for a terminal that no longer wants attention away,

@@ -25,6 +25,12 @@ internal static class LibSecret
     [DllImport(Library)]
     private static extern void secret_password_free(nint password);
 
+    [DllImport(Library)]
+    private static extern int secret_password_storev_sync(nint schema, nint attributes, nint collection, nint label, nint password, nint cancellable, out nint error);
+
+    [DllImport(Library)]
+    private static extern int secret_password_clearv_sync(nint schema, nint attributes, nint cancellable, out nint error);
+
     [DllImport(Glib)]
     private static extern nint g_hash_table_new(nint hash, nint equal);
 
@@ -37,8 +43,52 @@ internal static class LibSecret
     [DllImport(Glib)]
     private static extern void g_error_free(nint error);
 
+    /// <summary>Whether libsecret is on this computer at all.</summary>
+    public static bool IsInstalled => NativeLibrary.TryLoad(Library, out _);
+
     /// <summary>The secret stored under the name, or null; a keyring that fails throws InvalidOperationException.</summary>
-    public static unsafe string? Lookup(string target)
+    public static string? Lookup(string target) =>
+        WithAttributes(target, (schema, table) =>
+        {
+            var password = secret_password_lookupv_sync(schema, table, 0, out var error);
+            Check(error, "The keyring couldn't be read.");
+            if (password == 0) return null;
+            try { return Marshal.PtrToStringUTF8(password); }
+            finally { secret_password_free(password); }
+        });
+
+    /// <summary>Stores the secret under the name, shown as <paramref name="label"/>, in the default collection, replacing one there; a keyring that fails throws InvalidOperationException.</summary>
+    public static void Store(string target, string label, string secret)
+    {
+        var text = Marshal.StringToCoTaskMemUTF8(label);
+        var password = Marshal.StringToCoTaskMemUTF8(secret);
+        try
+        {
+            WithAttributes(target, (schema, table) =>
+            {
+                var stored = secret_password_storev_sync(schema, table, 0, text, password, 0, out var error);
+                Check(error, "The keyring couldn't be written.");
+                return stored;
+            });
+        }
+        finally
+        {
+            Marshal.FreeCoTaskMem(text);
+            Marshal.ZeroFreeCoTaskMemUTF8(password);
+        }
+    }
+
+    /// <summary>Removes the secret stored under the name, where there is one; a keyring that fails throws InvalidOperationException.</summary>
+    public static void Clear(string target) =>
+        WithAttributes(target, (schema, table) =>
+        {
+            var cleared = secret_password_clearv_sync(schema, table, 0, out var error);
+            Check(error, "The keyring couldn't be changed.");
+            return cleared;
+        });
+
+    /// <summary>Calls libsecret with Braneto's schema and a table of the one attribute that names the secret.</summary>
+    private static unsafe T WithAttributes<T>(string target, Func<nint, nint, T> call)
     {
         var glib = NativeLibrary.Load(Glib);
         var schema = Marshal.AllocHGlobal(SchemaSize);
@@ -52,15 +102,7 @@ internal static class LibSecret
             Marshal.WriteIntPtr(schema, name);
             Marshal.WriteIntPtr(schema, FirstAttribute, attribute);
             g_hash_table_insert(table, attribute, value);
-            var password = secret_password_lookupv_sync(schema, table, 0, out var error);
-            if (error != 0)
-            {
-                g_error_free(error);
-                throw new InvalidOperationException("The keyring couldn't be read.");
-            }
-            if (password == 0) return null;
-            try { return Marshal.PtrToStringUTF8(password); }
-            finally { secret_password_free(password); }
+            return call(schema, table);
         }
         finally
         {
@@ -70,5 +112,12 @@ internal static class LibSecret
             Marshal.FreeCoTaskMem(attribute);
             Marshal.FreeCoTaskMem(value);
         }
+    }
+
+    private static void Check(nint error, string message)
+    {
+        if (error == 0) return;
+        g_error_free(error);
+        throw new InvalidOperationException(message);
     }
 }

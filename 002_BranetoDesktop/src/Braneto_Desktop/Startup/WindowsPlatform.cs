@@ -1,4 +1,5 @@
 using System.IO;
+using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
 using System.Windows;
 using System.Windows.Threading;
@@ -12,6 +13,7 @@ internal sealed class WindowsPlatform : IPageSink, IAppWindow, IFileDialogs, IDe
 {
     public event Action<string>? Clicked;
     private Notifications? _notifications;
+    private DragPictureWindow? _dragPicture;
     private MainWindow window;
     private const string PersonalizeKey = @"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Themes\Personalize";
     private const string AppsUseLightTheme = "AppsUseLightTheme";
@@ -44,7 +46,20 @@ internal sealed class WindowsPlatform : IPageSink, IAppWindow, IFileDialogs, IDe
     public void ShowBadge(int count) => window.ShowBadge(count);
     public void PageReady() => window.RevealPage();
 
-    public Task<string?> PickFolderAsync(string title, string initial)
+    /// <summary>The page as WebView2 last drew it, a base64 JPEG; empty before there is a page.</summary>
+    public async Task<string> CapturePageAsync()
+    {
+        if (window.Web.CoreWebView2 is not { } page) return "";
+        using var image = new MemoryStream();
+        await page.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Jpeg, image);
+        return Convert.ToBase64String(image.ToArray());
+    }
+
+    public void ShowDragPicture(FromPage.DragPicture picture) =>
+        (_dragPicture ??= new DragPictureWindow { Owner = window }).Show(picture);
+
+    /// <param name="over">Not used: the dialog floats over the one window there is.</param>
+    public Task<string?> PickFolderAsync(string title, string initial, string? over = null)
     {
         var dialog = new Microsoft.Win32.OpenFolderDialog
         {
@@ -76,8 +91,45 @@ internal sealed class WindowsPlatform : IPageSink, IAppWindow, IFileDialogs, IDe
         return Task.FromResult(dialog.ShowDialog(window) == true ? dialog.FileName : null);
     }
 
-    public Task<IReadOnlyList<string>> PickFilesAsync(string title) =>
-        Task.FromResult<IReadOnlyList<string>>([]);
+    public Task<string?> PickZipToSaveAsync(string fileName)
+    {
+        var dialog = new Microsoft.Win32.SaveFileDialog
+        {
+            Title = "Export history",
+            FileName = fileName,
+            Filter = "Zip archive (*.zip)|*.zip",
+            DefaultExt = ".zip",
+        };
+        return Task.FromResult(dialog.ShowDialog(window) == true ? dialog.FileName : null);
+    }
+
+    public Task<string?> PickTextToSaveAsync(string fileName, string folder)
+    {
+        var dialog = new Microsoft.Win32.SaveFileDialog
+        {
+            Title = "Save note",
+            FileName = fileName,
+            InitialDirectory = folder,
+            Filter = "Text files (*.txt;*.md)|*.txt;*.md|All files (*.*)|*.*",
+        };
+        return Task.FromResult(dialog.ShowDialog(window) == true ? dialog.FileName : null);
+    }
+
+    public Task<string?> PickTextToOpenAsync()
+    {
+        var dialog = new Microsoft.Win32.OpenFileDialog
+        {
+            Title = "Open in the Notepad",
+            Filter = "All files (*.*)|*.*|Text files (*.txt;*.md)|*.txt;*.md",
+        };
+        return Task.FromResult(dialog.ShowDialog(window) == true ? dialog.FileName : null);
+    }
+
+    public Task<IReadOnlyList<string>> PickFilesAsync(string title)
+    {
+        var dialog = new Microsoft.Win32.OpenFileDialog { Title = title, Multiselect = true };
+        return Task.FromResult<IReadOnlyList<string>>(dialog.ShowDialog(window) == true ? dialog.FileNames : []);
+    }
 
     public void OpenFolder(string folder)
     {
@@ -96,6 +148,18 @@ internal sealed class WindowsPlatform : IPageSink, IAppWindow, IFileDialogs, IDe
             UseShellExecute = true,
         });
     }
+
+    public void OpenFile(string file)
+    {
+        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(file)
+        {
+            UseShellExecute = true,
+        });
+    }
+
+    public void Trash(string path) => WindowsShell.Recycle(path);
+
+    public string DownloadsFolder => WindowsShell.Downloads;
 
     public void OpenUrl(Uri url)
     {

@@ -1,4 +1,5 @@
 using Microsoft.Win32;
+using Braneto.Desktop.Updates;
 
 namespace Braneto.Desktop;
 

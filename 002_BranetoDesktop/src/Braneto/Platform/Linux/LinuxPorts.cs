@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Net;
+using Braneto.Desktop;
 using Braneto.Desktop.Services;
 
 namespace Braneto.Linux;
@@ -104,6 +105,25 @@ static class LinuxPorts
         }
 
         return owners;
+    }
+
+    /// <summary>
+    ///   Each process's parent, from every process's <c>stat</c>. A process that ends while it is read is left
+    ///   out.
+    /// </summary>
+    public static IReadOnlyDictionary<int, int> ParentIds()
+    {
+        var parents = new Dictionary<int, int>();
+        foreach (var path in Directory.EnumerateDirectories(Proc))
+        {
+            if (int.TryParse(Path.GetFileName(path), out _) &&
+                Read(Path.Combine(path, StatFile)) is { } stat && BusyWatcher.ParseStat(stat) is { } process)
+            {
+                parents[process.Id] = process.ParentId;
+            }
+        }
+
+        return parents;
     }
 
     static string? Read(string path)

@@ -119,7 +119,7 @@ internal abstract class PhotinoPlatform(Action<string> send, string startFolder)
         }
 
         var path = await _window.ShowSaveFileAsync(title: "Export workspace layout",
-                Path.Combine(Home, fileName), ("Braneto layout", ["*.yml"]))
+                Path.Combine(Home, fileName), [("Braneto layout", ["*.yml"])])
             .ConfigureAwait(false);
         return string.IsNullOrEmpty(path) ? null : path;
     }
@@ -133,7 +133,7 @@ internal abstract class PhotinoPlatform(Action<string> send, string startFolder)
         }
 
         var path = await _window.ShowSaveFileAsync(title: "Export history",
-                Path.Combine(Home, fileName), ("Zip archive", ["*.zip"]))
+                Path.Combine(Home, fileName), [("Zip archive", ["*.zip"])])
             .ConfigureAwait(false);
         return string.IsNullOrEmpty(path) ? null : path;
     }
@@ -143,7 +143,7 @@ internal abstract class PhotinoPlatform(Action<string> send, string startFolder)
         ? null
         : (await _window
                 .ShowOpenFileAsync(title: "Import workspace layout", Home, multiSelect: false,
-                    ("Braneto layout", ["*.yml", "*.yaml"]), ("All files", ["*"])).ConfigureAwait(false))
+                    [("Braneto layout", ["*.yml", "*.yaml"]), ("All files", ["*"])]).ConfigureAwait(false))
             ?.FirstOrDefault();
 
     public async Task<string?> PickTextToSaveAsync(string fileName, string? folder)
@@ -154,7 +154,7 @@ internal abstract class PhotinoPlatform(Action<string> send, string startFolder)
         }
 
         var path = await _window.ShowSaveFileAsync(title: "Save note",
-                Path.Combine(folder ?? Home, fileName), ("Text files", ["*.txt", "*.md"]), ("All files", ["*"]))
+                Path.Combine(folder ?? Home, fileName), [("Text files", ["*.txt", "*.md"]), ("All files", ["*"])])
             .ConfigureAwait(false);
         return string.IsNullOrEmpty(path) ? null : path;
     }
@@ -163,8 +163,8 @@ internal abstract class PhotinoPlatform(Action<string> send, string startFolder)
         ? null
         : (await _window
                 .ShowOpenFileAsync(title: "Open in the Notepad", Home, multiSelect: false,
-                    ("All files", ["*"]),
-                    ("Text files", ["*.txt", "*.md"])).ConfigureAwait(false))
+                    [("All files", ["*"]),
+                    ("Text files", ["*.txt", "*.md"])]).ConfigureAwait(false))
             ?.FirstOrDefault();
 
     /// <summary>Some files chosen in by the human user.</summary>
