@@ -23,6 +23,15 @@ internal sealed class TestPlatform : IPageSink, IAppWindow, IFileDialogs, IDeskt
     public string? Picked { get; set; }
     public int DialogsAsked { get; private set; }
 
+    /// <summary>Where the vault (workspaces, history, sync) lives instead of the process's data folder, when set.</summary>
+    public string? VaultFolder { get; init; }
+
+    /// <summary>The started desktop's services, for what reaches them other than through the page.</summary>
+    public IServiceProvider Services { get; private set; } = null!;
+
+    /// <summary>How many messages the host has posted so far, for waiting on the next one of a type.</summary>
+    public int Posted { get { lock (_posted) return _posted.Count; } }
+
     public void Send(string json) { lock (_posted) _posted.Add(JsonDocument.Parse(json).RootElement.Clone()); }
 
     /// <summary>Waits for the first message of that type the host posts after <paramref name="after"/> others.</summary>
@@ -93,14 +102,16 @@ internal sealed class TestPlatform : IPageSink, IAppWindow, IFileDialogs, IDeskt
     /// <summary>The desktop's services as the programs compose them, on this platform, started.</summary>
     public PageHost Start()
     {
-        var provider = new ServiceCollection()
+        var services = new ServiceCollection()
             .AddBraneto()
             .AddPlatform(this)
             .AddSingleton<ICredentialStore>(this)
             .AddSingleton<IFontCatalog>(this)
             .AddSingleton<IAudioOutputs>(this)
-            .AddSingleton<IUpdateInstaller>(this)
-            .BuildServiceProvider();
+            .AddSingleton<IUpdateInstaller>(this);
+        if (VaultFolder is { } folder) services.AddSingleton(_ => Vault.Open(folder));
+        var provider = services.BuildServiceProvider();
+        Services = provider;
         var host = provider.GetRequiredService<PageHost>();
         host.Start();
         return host;
