@@ -1,6 +1,7 @@
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Braneto.Desktop;
+using Braneto.Desktop.Features;
 using Braneto.Desktop.Messaging;
 using Braneto.Desktop.Platform;
 using Braneto.Desktop.Services;
@@ -10,7 +11,7 @@ namespace Braneto.Tests;
 
 /// <summary>The platform a test runs the desktop on: what the host posts is kept, and a file dialog answers what the test set.</summary>
 internal sealed class TestPlatform : IPageSink, IAppWindow, IFileDialogs, IDesktopShell, INotifier, ISystemProcesses, ISignInStart,
-    ISystemTheme, ICredentialStore, IFontCatalog, IAudioOutputs, IUpdateInstaller
+    ISystemTheme, ICredentialStore, IFontCatalog, IAudioOutputs, IUpdateInstaller, IDisposable
 {
     [ModuleInitializer]
     internal static void UseOwnDataFolder() =>
@@ -18,6 +19,10 @@ internal sealed class TestPlatform : IPageSink, IAppWindow, IFileDialogs, IDeskt
 
     private readonly List<JsonElement> _posted = [];
     private readonly Dictionary<string, string> _secrets = [];
+    private ServiceProvider? _provider;
+
+    /// <summary>The composition's own pipe; null is the process's, as in the programs.</summary>
+    public string? Pipe { get; init; }
 
     /// <summary>What the next file dialog answers; null is a cancel.</summary>
     public string? Picked { get; set; }
@@ -104,18 +109,22 @@ internal sealed class TestPlatform : IPageSink, IAppWindow, IFileDialogs, IDeskt
     {
         var services = new ServiceCollection()
             .AddBraneto()
+            .AddSingleton(services => new BackgroundHost(services.GetRequiredService<ISettingsStore>(), Pipe))
             .AddPlatform(this)
             .AddSingleton<ICredentialStore>(this)
             .AddSingleton<IFontCatalog>(this)
             .AddSingleton<IAudioOutputs>(this)
             .AddSingleton<IUpdateInstaller>(this);
         if (VaultFolder is { } folder) services.AddSingleton(_ => Vault.Open(folder));
-        var provider = services.BuildServiceProvider();
+        var provider = _provider = services.BuildServiceProvider();
         Services = provider;
         var host = provider.GetRequiredService<PageHost>();
         host.Start();
         return host;
     }
+
+    /// <summary>Stops the composition's services: its terminals and its pipe.</summary>
+    public void Dispose() => _provider?.Dispose();
 
     /// <summary>A message from the page, as JSON.</summary>
     public static JsonElement Message(object message) => JsonSerializer.SerializeToElement(message);

@@ -13,18 +13,21 @@ internal sealed class BackgroundHost : IDisposable
     private static readonly TimeSpan ConnectWait = TimeSpan.FromSeconds(8);
 
     private readonly ISettingsStore _settings;
+    private readonly string? _windowPipe;
     private Task<HostClient?> _host;
 
     // Kept off the startup path: the connection is made on a worker thread.
-    public BackgroundHost(ISettingsStore settings)
+    /// <param name="windowPipe">The window's own pipe while background shells are off; null is its process's.</param>
+    public BackgroundHost(ISettingsStore settings, string? windowPipe = null)
     {
         _settings = settings;
+        _windowPipe = windowPipe;
         _host = settings.Current.Session.BackgroundShells
             ? Task.Run(HostClient.Connect)
             : Task.FromResult<HostClient?>(null);
     }
 
-    public string? PipeName => _settings.Current.Session.BackgroundShells ? FixedPipeName : null;
+    public string? PipeName => _settings.Current.Session.BackgroundShells ? FixedPipeName : _windowPipe;
 
     /// <summary>
     /// The connected host; a finished connection that is missing or no longer connected
