@@ -169,7 +169,7 @@ internal sealed class GitHandler(
                 var retry = action ? (GitRetry?)new GitSaidNo() : null;
                 page.Post(new GitViewAnswered(requestId, null, null, ex.Message, false, null, false, retry));
             }
-            catch (Exception ex) when (IsFileError(ex) || ex is TimeoutException)
+            catch (Exception ex) when (IsFileError(ex) || ex is TimeoutException or ArgumentException or InvalidOperationException)
             {
                 page.Post(new GitViewAnswered(requestId, null, null, ex.Message));
             }

@@ -71,6 +71,6 @@ internal static partial class FromPage
         string? Query = null,
         int Batch = 0) : IPageMessage
     {
-        public static string Type => "gitview:searchcode";
+        public static string Type => "gitview:searchCode";
     }
 }
