@@ -55,6 +55,12 @@ internal sealed class TestPlatform : IPageSink, IAppWindow, IFileDialogs, IDeskt
         }
     }
 
+    /// <summary>Every message of that type the host has posted so far.</summary>
+    public IReadOnlyList<JsonElement> All(string type)
+    {
+        lock (_posted) return _posted.Where(m => m.GetProperty("type").GetString() == type).ToList();
+    }
+
     public string StartFolder => Path.GetTempPath();
     public void BringToFront() { }
     public void Act(FromPage.Window action) { }
@@ -79,7 +85,9 @@ internal sealed class TestPlatform : IPageSink, IAppWindow, IFileDialogs, IDeskt
     public void OpenFile(string file) { }
     public void Trash(string path) => File.Delete(path);
     public string DownloadsFolder => Path.GetTempPath();
-    public void OpenUrl(Uri url) { }
+    /// <summary>The addresses the desktop was asked to open.</summary>
+    public System.Collections.Concurrent.ConcurrentQueue<Uri> Opened { get; } = new();
+    public void OpenUrl(Uri url) => Opened.Enqueue(url);
 
     public event Action<string>? Clicked;
     public void Notify(string terminal, string title, string body) { }
@@ -98,8 +106,11 @@ internal sealed class TestPlatform : IPageSink, IAppWindow, IFileDialogs, IDeskt
     public string Read(string target) => _secrets[target];
 
     public InstalledFonts Read() => new([], [], []);
-    public Task<IReadOnlyList<ToPage.AudioOutput>> ListAsync() => Task.FromResult<IReadOnlyList<ToPage.AudioOutput>>([]);
-    public void Play(string file, double volume, string device) { }
+    /// <summary>The sound outputs this platform finds, and what it was asked to play.</summary>
+    public List<ToPage.AudioOutput> Outputs { get; } = [];
+    public System.Collections.Concurrent.ConcurrentQueue<(string File, double Volume, string Device)> Played { get; } = new();
+    public Task<IReadOnlyList<ToPage.AudioOutput>> ListAsync() => Task.FromResult<IReadOnlyList<ToPage.AudioOutput>>(Outputs.ToList());
+    public void Play(string file, double volume, string device) => Played.Enqueue((file, volume, device));
 
     public bool EndsKeptShells => false;
     public Task<UpdateInstallResult> InstallAsync(string file, CancellationToken cancel) => Task.FromResult(UpdateInstallResult.Failed("not here"));
