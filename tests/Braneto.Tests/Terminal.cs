@@ -21,7 +21,7 @@ internal sealed class Terminal : IDisposable
                 while ((read = Pty.Output.Read(buffer)) > 0)
                     lock (_seen) _seen.Append(Encoding.UTF8.GetString(buffer, 0, read));
             }
-            catch (IOException) { }
+            catch (Exception e) when (e is IOException or ObjectDisposedException) { }
         }) { IsBackground = true }.Start();
     }
 

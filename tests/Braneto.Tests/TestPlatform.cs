@@ -83,7 +83,7 @@ internal sealed class TestPlatform : IPageSink, IAppWindow, IFileDialogs, IDeskt
     public void OpenFolder(string folder) { }
     public void RevealFile(string file) { }
     public void OpenFile(string file) { }
-    public void Trash(string path) => File.Delete(path);
+    public void Trash(string path) { if (Directory.Exists(path)) Directory.Delete(path, true); else File.Delete(path); }
     public string DownloadsFolder => Path.GetTempPath();
     /// <summary>The addresses the desktop was asked to open.</summary>
     public System.Collections.Concurrent.ConcurrentQueue<Uri> Opened { get; } = new();

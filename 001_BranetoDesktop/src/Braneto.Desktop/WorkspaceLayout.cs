@@ -102,7 +102,7 @@ internal static partial class WorkspaceLayout
     {
         warnings ??= [];
         Unknown(top, TopKeys, "the file", warnings);
-        if (top[Keys.Version] is JsonValue version && version.TryGetValue(out int writtenIn) &&
+        if (top[Keys.Version] is JsonValue version && version.TryGetValue(out double writtenIn) &&
             writtenIn > Version)
             warnings.Add($"Written for layout version {writtenIn}; this Braneto reads version {Version}, " +
                 "so some of it may be ignored.");
