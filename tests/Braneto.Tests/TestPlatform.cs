@@ -14,8 +14,11 @@ internal sealed class TestPlatform : IPageSink, IAppWindow, IFileDialogs, IDeskt
     ISystemTheme, ICredentialStore, IFontCatalog, IAudioOutputs, IUpdateInstaller, IDisposable
 {
     [ModuleInitializer]
-    internal static void UseOwnDataFolder() =>
+    internal static void UseOwnDataFolder()
+    {
         Environment.SetEnvironmentVariable("BRANETO_DATA_DIR", Path.Combine(Path.GetTempPath(), "braneto-tests-" + Environment.ProcessId));
+        Environment.SetEnvironmentVariable("BRANETO_HOST_PIPE", "braneto-host-tests-" + Environment.ProcessId);
+    }
 
     private readonly List<JsonElement> _posted = [];
     private readonly Dictionary<string, string> _secrets = [];
@@ -30,6 +33,9 @@ internal sealed class TestPlatform : IPageSink, IAppWindow, IFileDialogs, IDeskt
 
     /// <summary>Where the vault (workspaces, history, sync) lives instead of the process's data folder, when set.</summary>
     public string? VaultFolder { get; init; }
+
+    /// <summary>Where settings are kept instead of the shared data folder, when set; compositions given the same store share them.</summary>
+    public ISettingsStore? Settings { get; init; }
 
     /// <summary>The started desktop's services, for what reaches them other than through the page.</summary>
     public IServiceProvider Services { get; private set; } = null!;
@@ -127,6 +133,7 @@ internal sealed class TestPlatform : IPageSink, IAppWindow, IFileDialogs, IDeskt
             .AddSingleton<IAudioOutputs>(this)
             .AddSingleton<IUpdateInstaller>(this);
         if (VaultFolder is { } folder) services.AddSingleton(_ => Vault.Open(folder));
+        if (Settings is { } settings) services.AddSingleton(settings);
         var provider = _provider = services.BuildServiceProvider();
         Services = provider;
         var host = provider.GetRequiredService<PageHost>();
@@ -139,4 +146,18 @@ internal sealed class TestPlatform : IPageSink, IAppWindow, IFileDialogs, IDeskt
 
     /// <summary>A message from the page, as JSON.</summary>
     public static JsonElement Message(object message) => JsonSerializer.SerializeToElement(message);
+}
+
+/// <summary>Settings kept in memory, from the defaults: what a test saves reaches no other test.</summary>
+internal sealed class MemorySettings : ISettingsStore
+{
+    public event Action<SettingsSaved>? Saved;
+    public AppSettings Current { get; private set; } = new AppSettings().Normalize();
+
+    public void Save(AppSettings settings)
+    {
+        var previous = Current;
+        Current = settings;
+        Saved?.Invoke(new SettingsSaved(previous, settings));
+    }
 }

@@ -12,6 +12,7 @@ internal sealed class ProfileCatalog(PageChannel page, ISettingsStore settings, 
 {
     private IReadOnlyList<SessionProfile> _all = [];
     private IReadOnlyList<SessionProfile> _running = [];
+    private readonly Lock _detecting = new();
 
     /// <summary>Every profile, this machine's first.</summary>
     public IReadOnlyList<SessionProfile> All => _all is { Count: > 0 } all ? all : Detect();
@@ -21,9 +22,13 @@ internal sealed class ProfileCatalog(PageChannel page, ISettingsStore settings, 
     /// <summary>Looks for this machine's profiles again, and keeps the containers and pods last found.</summary>
     public IReadOnlyList<SessionProfile> Detect()
     {
-        var found = SessionProfiles.Detect(settings.Current).ToList();
-        found.AddRange(_running.Where(r => found.All(f => f.Id != r.Id)));
-        return _all = found;
+        // One at a time, so a look that began before a settings change can't end after a later one and put back what it found.
+        lock (_detecting)
+        {
+            var found = SessionProfiles.Detect(settings.Current).ToList();
+            found.AddRange(_running.Where(r => found.All(f => f.Id != r.Id)));
+            return _all = found;
+        }
     }
 
     /// <summary>The profiles as the page lists them.</summary>

@@ -45,6 +45,8 @@ sealed class TerminalHandler(Services.PageChannel page, Services.ISettingsStore 
     /// <summary>Starts a tab's shell: its own PTY or a hosted session.</summary>
     void Start(string id, string profileId, string cwd, int cols, int rows, Dictionary<string, string>? variables, string? fallbackCwd)
     {
+        // A tab's shell or server that has gone since fails rather than opening somewhere else; no profile is the default one.
+        if (!string.IsNullOrEmpty(profileId) && !profiles.Has(profileId)) { page.Post(new ToPage.Error(id, "Its shell or server isn't on this PC any more.")); return; }
         var profile = profiles.Find(profileId);
         terminals.Starting(id, profile);
         try
