@@ -1,3 +1,4 @@
+using System.IO.Pipes;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Braneto.Desktop;
@@ -5,6 +6,7 @@ using Braneto.Desktop.Features;
 using Braneto.Desktop.Messaging;
 using Braneto.Desktop.Platform;
 using Braneto.Desktop.Services;
+using Braneto.Shared;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Braneto.Tests;
@@ -13,11 +15,19 @@ namespace Braneto.Tests;
 internal sealed class TestPlatform : IPageSink, IAppWindow, IFileDialogs, IDesktopShell, INotifier, ISystemProcesses, ISignInStart,
     ISystemTheme, ICredentialStore, IFontCatalog, IAudioOutputs, IUpdateInstaller, IDisposable
 {
+    private static readonly string DataFolder = Path.Combine(Path.GetTempPath(), "braneto-tests-" + Environment.ProcessId);
+
+    /// <summary>Claude's per-user folder (CLAUDE_CONFIG_DIR) and Codex's (CODEX_HOME) for this test process.</summary>
+    public static string ClaudeFolder { get; } = Path.Combine(DataFolder, "claude");
+    public static string CodexFolder { get; } = Path.Combine(DataFolder, "codex");
+
     [ModuleInitializer]
     internal static void UseOwnDataFolder()
     {
-        Environment.SetEnvironmentVariable("BRANETO_DATA_DIR", Path.Combine(Path.GetTempPath(), "braneto-tests-" + Environment.ProcessId));
+        Environment.SetEnvironmentVariable("BRANETO_DATA_DIR", DataFolder);
         Environment.SetEnvironmentVariable("BRANETO_HOST_PIPE", "braneto-host-tests-" + Environment.ProcessId);
+        Environment.SetEnvironmentVariable("CLAUDE_CONFIG_DIR", ClaudeFolder);
+        Environment.SetEnvironmentVariable("CODEX_HOME", CodexFolder);
     }
 
     private readonly List<JsonElement> _posted = [];
