@@ -16,10 +16,10 @@ internal static partial class Actions
   /// <summary>The actions a new profile starts with — the ones in the spec that aren't built in.</summary>
   public static IReadOnlyList<ActionSetting> Defaults { get; } =
   [
-      new("search", "Search online", "https://www.google.com/search?q={selection}", EnabledInSelection: true),
-      new("browser", "Open browser", "https://www.google.com", Keys: "Ctrl+Alt+B"),
+      new("search", "Search online", "https://www.google.com/search?q={selection}", Menu: true),
+      new("browser", "Open browser", "https://www.google.com", Shortcut: "Ctrl+Alt+B"),
       new("editor", "Open folder in VS Code", VsCode, "{folder}"),
-      new("editorFile", "Open file in VS Code", VsCode, Arguments: "--goto {file}:{line}", EnabledInSelection: true),
+      new("editorFile", "Open file in VS Code", VsCode, Arguments: "--goto {file}:{line}", Menu: true),
       new("repo", "Open repository on the web", Brace(ActionPlaceholders.Repo) + "/tree/" + Brace(ActionPlaceholders.Branch)),
       new("localhost", "Open localhost", "http://localhost:" + Brace(ActionPlaceholders.Port)),
   ];
