@@ -2,8 +2,8 @@
 // the subcommands and flags Braneto calls (desktop/GitHub.cs, TodoIssues.cs) over a local store of issues,
 // pull requests and runs, so what the app creates or closes is what it lists next. The store is gh.json in
 // the folder BRANETO_GH_STORE names (the temp folder's braneto-gh without it). A repository (GH_REPO, else
-// the folder's GitHub origin) first seen gets the labels bug and enhancement, issue #1, and two CI runs on
-// main: 1000, a success, and 1001, whose job "build" failed at "Run tests". Anything else fails, saying so.
+// the folder's GitHub origin) first seen starts with no labels, issues, pull requests or runs; the store can be
+// written beforehand with what a repository holds. Anything else fails, saying so.
 using System.Diagnostics;
 using System.Globalization;
 using System.Text;
@@ -125,39 +125,10 @@ JsonObject Repo(string? named = null)
     }
     var name = Name(named);
     var repos = store["repos"]!.AsObject();
-    return (repos[name] ??= Seed(name)).AsObject();
-}
-
-JsonObject Seed(string name)
-{
-    var url = "https://github.com/" + name;
-    string At(int minutesAgo) => DateTime.UtcNow.AddMinutes(-minutesAgo).ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
-    JsonObject Label(string label, string color) => new() { ["name"] = label, ["color"] = color, ["description"] = "" };
-    JsonObject Step(int number, string step, string conclusion) => new() { ["name"] = step, ["number"] = number, ["status"] = "completed", ["conclusion"] = conclusion };
-    JsonObject Job(long run, long id, string conclusion, string log) => new()
+    return (repos[name] ??= new JsonObject
     {
-        ["databaseId"] = id, ["name"] = "build", ["status"] = "completed", ["conclusion"] = conclusion, ["url"] = $"{url}/actions/runs/{run}/job/{id}",
-        ["steps"] = new JsonArray(Step(1, "Set up job", "success"), Step(2, "Run tests", conclusion)), ["log"] = log,
-    };
-    JsonObject Run(long id, string title, string conclusion, int ago) => new()
-    {
-        ["databaseId"] = id, ["workflowName"] = "CI", ["displayTitle"] = title, ["status"] = "completed", ["conclusion"] = conclusion,
-        ["event"] = "push", ["headBranch"] = "main", ["headSha"] = new string('a', 40), ["url"] = $"{url}/actions/runs/{id}", ["createdAt"] = At(ago),
-        ["jobs"] = new JsonArray(Job(id, id + 1000, conclusion, conclusion == "failure" ? "build\tRun tests\tFAIL: the example test\nbuild\tRun tests\tError: Process completed with exit code 1." : "")),
-    };
-    return new JsonObject
-    {
-        ["next"] = 2,
-        ["labels"] = new JsonArray(Label("bug", "d73a4a"), Label("enhancement", "a2eeef")),
-        ["issues"] = new JsonArray(new JsonObject
-        {
-            ["number"] = 1, ["title"] = "An example issue", ["body"] = "Seeded by the gh stand-in.", ["state"] = "OPEN",
-            ["labels"] = new JsonArray(Label("bug", "d73a4a")), ["author"] = new JsonObject { ["login"] = Login },
-            ["createdAt"] = At(60), ["updatedAt"] = At(60), ["url"] = url + "/issues/1", ["comments"] = new JsonArray(),
-        }),
-        ["pulls"] = new JsonArray(),
-        ["runs"] = new JsonArray(Run(1000, "Add the example", "success", 30), Run(1001, "Break the example", "failure", 20)),
-    };
+        ["next"] = 1, ["labels"] = new JsonArray(), ["issues"] = new JsonArray(), ["pulls"] = new JsonArray(), ["runs"] = new JsonArray(),
+    }).AsObject();
 }
 
 int Next(JsonObject repo)

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Diagnostics;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -46,7 +47,55 @@ public class GitTests
     private static string OnGitHub(string repo)
     {
         Git(repo, "remote", "add", "origin", $"https://github.com/braneto-tests/{Path.GetFileName(repo)}.git");
-        return repo;
+        var folder = Environment.GetEnvironmentVariable("BRANETO_GH_STORE")!;
+        Directory.CreateDirectory(folder);
+        while (true)
+        {
+            try
+            {
+                using var file = new FileStream(Path.Combine(folder, "gh.json"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+                var store = file.Length > 0 ? JsonNode.Parse(file)!.AsObject() : new JsonObject { ["repos"] = new JsonObject() };
+                store["repos"]![$"braneto-tests/{Path.GetFileName(repo)}"] = Seed($"braneto-tests/{Path.GetFileName(repo)}");
+                file.SetLength(0);
+                file.Write(System.Text.Encoding.UTF8.GetBytes(store.ToJsonString()));
+                return repo;
+            }
+            catch (IOException) { Thread.Sleep(20); }
+        }
+    }
+
+    // What the gh stand-in holds for a repository of the tests: two labels, issue #1, and two CI runs on main,
+    // 1000 a success and 1001 whose job "build" failed at "Run tests".
+    private static JsonObject Seed(string name)
+    {
+        var url = "https://github.com/" + name;
+        string At(int minutesAgo) => DateTime.UtcNow.AddMinutes(-minutesAgo).ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
+        JsonObject Label(string label, string color) => new() { ["name"] = label, ["color"] = color, ["description"] = "" };
+        JsonObject Step(int number, string step, string conclusion) => new() { ["name"] = step, ["number"] = number, ["status"] = "completed", ["conclusion"] = conclusion };
+        JsonObject Job(long run, long id, string conclusion, string log) => new()
+        {
+            ["databaseId"] = id, ["name"] = "build", ["status"] = "completed", ["conclusion"] = conclusion, ["url"] = $"{url}/actions/runs/{run}/job/{id}",
+            ["steps"] = new JsonArray(Step(1, "Set up job", "success"), Step(2, "Run tests", conclusion)), ["log"] = log,
+        };
+        JsonObject Run(long id, string title, string conclusion, int ago) => new()
+        {
+            ["databaseId"] = id, ["workflowName"] = "CI", ["displayTitle"] = title, ["status"] = "completed", ["conclusion"] = conclusion,
+            ["event"] = "push", ["headBranch"] = "main", ["headSha"] = new string('a', 40), ["url"] = $"{url}/actions/runs/{id}", ["createdAt"] = At(ago),
+            ["jobs"] = new JsonArray(Job(id, id + 1000, conclusion, conclusion == "failure" ? "build\tRun tests\tFAIL: the example test\nbuild\tRun tests\tError: Process completed with exit code 1." : "")),
+        };
+        return new JsonObject
+        {
+            ["next"] = 2,
+            ["labels"] = new JsonArray(Label("bug", "d73a4a"), Label("enhancement", "a2eeef")),
+            ["issues"] = new JsonArray(new JsonObject
+            {
+                ["number"] = 1, ["title"] = "An example issue", ["body"] = "Seeded by the gh stand-in.", ["state"] = "OPEN",
+                ["labels"] = new JsonArray(Label("bug", "d73a4a")), ["author"] = new JsonObject { ["login"] = "braneto-stub" },
+                ["createdAt"] = At(60), ["updatedAt"] = At(60), ["url"] = url + "/issues/1", ["comments"] = new JsonArray(),
+            }),
+            ["pulls"] = new JsonArray(),
+            ["runs"] = new JsonArray(Run(1000, "Add the example", "success", 30), Run(1001, "Break the example", "failure", 20)),
+        };
     }
 
     private void Write(string name, string text) => File.WriteAllText(Path.Combine(_repo, name), text);
