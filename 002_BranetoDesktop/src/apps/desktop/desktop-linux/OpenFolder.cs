@@ -17,9 +17,6 @@ internal static class OpenFolder
     /// <summary>The file whose lock the running window holds, in the data folder.</summary>
     private const string ClaimFile = "window.lock";
 
-    /// <summary>How .NET names the socket file of a pipe on Linux and macOS, in the temp folder.</summary>
-    private const string SocketPrefix = "CoreFxPipe_";
-
     /// <summary>The pipe of the window that keeps background shells, which the <c>braneto</c> program asks first.</summary>
     private const string MainPipe = "braneto-main";
 
@@ -100,29 +97,16 @@ internal static class OpenFolder
         {
             var pipes = OperatingSystem.IsWindows()
                 ? Directory.GetFiles(@"\\.\pipe\", PipeNames.Prefix + "*").Select(Path.GetFileName).OfType<string>().ToList()
-                : Directory.GetFiles(Path.GetTempPath(), SocketPrefix + PipeNames.Prefix + "*")
-                .Select(file => Path.GetFileName(file)[SocketPrefix.Length..])
+                : Directory.GetFiles(Path.GetTempPath(), PipeFiles.SocketPrefix + PipeNames.Prefix + "*")
+                .Select(file => Path.GetFileName(file)[PipeFiles.SocketPrefix.Length..])
                 .ToList();
             return pipes.Contains(MainPipe)
                 ? MainPipe
-                : pipes.FirstOrDefault(pipe => int.TryParse(pipe[PipeNames.Prefix.Length..], out var pid) && IsRunning(pid));
+                : pipes.FirstOrDefault(pipe => int.TryParse(pipe[PipeNames.Prefix.Length..], out var pid) && PipeFiles.IsRunning(pid));
         }
         catch (Exception e) when (Storage.IsFileError(e))
         {
             return null;
-        }
-    }
-
-    private static bool IsRunning(int pid)
-    {
-        try
-        {
-            using var _ = Process.GetProcessById(pid);
-            return true;
-        }
-        catch (ArgumentException)
-        {
-            return false;
         }
     }
 
