@@ -12,6 +12,7 @@ using static Braneto.Desktop.Messaging.FromPage;
 using Braneto.Desktop.Platform;
 using Braneto.Desktop.Services;
 using Braneto.Desktop.Updates;
+using Braneto.Linux.Internal;
 
 namespace Braneto.Desktop;
 
@@ -126,6 +127,7 @@ public partial class MainWindow : System.Windows.Window
         _page = _services.GetRequiredService<PageHost>();
         _theme = _services.GetRequiredService<WindowTheme>();
         _quit = _services.GetRequiredService<QuitGate>();
+        OpenFolder.NamePipe(_services);
         _settings.Saved += _ =>
         {
             ApplyTheme();

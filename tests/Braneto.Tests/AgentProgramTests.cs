@@ -32,6 +32,7 @@ public class AgentProgramTests
         using var terminal = new Terminal(new PtyOptions($"{Programs.Path("braneto-askpass")} Password:",
             Environment: new Dictionary<string, string?> { ["BRANETO_CREDENTIAL"] = null }));
         terminal.WaitFor("Password:");
+        Assert.StartsWith("Password:", terminal.Seen, StringComparison.Ordinal);
         terminal.Type("hunter2\r");
         Assert.True(terminal.Pty.Exited.Wait(TimeSpan.FromSeconds(20)));
         Assert.Equal(0, terminal.Pty.Exited.Result);

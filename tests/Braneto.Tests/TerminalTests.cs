@@ -36,6 +36,19 @@ public class TerminalTests
     }
 
     [Fact]
+    public void The_shell_starts_with_the_agent_folder_first_on_its_path()
+    {
+        using var platform = new TestPlatform();
+        var host = platform.Start();
+        var id = StartShell(host);
+        var pid = Pid(host, platform, id);
+
+        var path = File.ReadAllText($"/proc/{pid}/environ").Split('\0').Single(v => v.StartsWith("PATH="));
+
+        Assert.StartsWith("PATH=" + Desktop.AgentHooks.AgentDirectory + Path.PathSeparator, path);
+    }
+
+    [Fact]
     public void Kill_ends_the_shell()
     {
         using var platform = new TestPlatform();

@@ -13,7 +13,7 @@ internal static class SessionLaunch
 
     /// <summary>
     /// The environment every session of the profile opens with, a terminal's or a scheduled run's: the terminal's name,
-    /// version and colours, then the profile's own variables.
+    /// version and colours, PATH with the agent folder first, then the profile's own variables.
     /// </summary>
     public static IReadOnlyDictionary<string, string> EnvironmentFor(SessionProfile profile, string version)
     {
@@ -22,6 +22,7 @@ internal static class SessionLaunch
             [TermProgram] = Product.Name,
             [TermProgramVersion] = version,
             [ColorTerm] = TrueColor,
+            [SystemVariables.Path] = AgentHooks.AgentDirectory + Path.PathSeparator + Environment.GetEnvironmentVariable(SystemVariables.Path),
         };
         foreach (var (name, value) in profile.Environment ?? new Dictionary<string, string>())
             environment[name] = value;

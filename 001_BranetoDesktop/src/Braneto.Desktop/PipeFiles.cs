@@ -11,7 +11,7 @@ namespace Braneto.Desktop;
 /// </summary>
 internal static class PipeFiles
 {
-    internal const string SocketPrefix = "CoreFxPipe_";
+    private const string SocketPrefix = "CoreFxPipe_";
 
     /// <summary>Removes the socket files of the windows' own pipes (<c>braneto-&lt;pid&gt;</c>)
     /// whose process is gone.</summary>
@@ -43,8 +43,7 @@ internal static class PipeFiles
             Delete(Path.Combine(Path.GetTempPath(), SocketPrefix + name));
     }
 
-    /// <summary>Whether a process of that id is alive.</summary>
-    internal static bool IsRunning(int pid)
+    private static bool IsRunning(int pid)
     {
         try
         {

@@ -108,7 +108,7 @@ internal static class Askpass
             // The terminal DIRECTLY, never our own stdout/stdin: stdout is where
             // the answer goes back to ssh, so the question can only go to the
             // terminal.
-            using var writer = new StreamWriter(new FileStream(outPath, FileMode.Open, FileAccess.Write), Encoding.UTF8) { AutoFlush = true };
+            using var writer = new StreamWriter(new FileStream(outPath, FileMode.Open, FileAccess.Write), Utf8Output.Encoding) { AutoFlush = true };
             using var terminalIn = new StreamReader(new FileStream(inPath, FileMode.Open, FileAccess.Read), Encoding.UTF8);
             writer.Write(prompt);
             string? answer = terminalIn.ReadLine();

@@ -3,8 +3,10 @@ using System.IO.Pipes;
 using System.Text;
 using System.Text.Json.Nodes;
 using Braneto.Desktop;
+using Braneto.Desktop.Features;
 using Braneto.Desktop.Services;
 using Braneto.Shared;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Braneto.Linux.Internal;
 
@@ -17,8 +19,8 @@ internal static class OpenFolder
     /// <summary>The file whose lock the running window holds, in the data folder.</summary>
     private const string ClaimFile = "window.lock";
 
-    /// <summary>The pipe of the window that keeps background shells, which the <c>braneto</c> program asks first.</summary>
-    private const string MainPipe = "braneto-main";
+    /// <summary>The file the running window names its pipe in, beside the claim, whose lock lets no other process read it.</summary>
+    private const string PipeFile = "window.pipe";
 
     /// <summary>How long to wait before asking again while the running window's pipe is not up yet.</summary>
     private static readonly TimeSpan Retry = TimeSpan.FromMilliseconds(250);
@@ -39,6 +41,8 @@ internal static class OpenFolder
             var claim = new FileStream(Path.Combine(AppPaths.DataDirectory, ClaimFile), FileMode.OpenOrCreate,
                 FileAccess.ReadWrite, FileShare.None);
             first = true;
+            // A name an earlier window left is not this window's.
+            Storage.Try(() => File.Delete(Path.Combine(AppPaths.DataDirectory, PipeFile)));
             return claim;
         }
         catch (IOException)
@@ -82,27 +86,17 @@ internal static class OpenFolder
         return false;
     }
 
-    /// <summary>
-    /// The running window's pipe, found as the <c>braneto</c> program finds it: the one named in
-    /// <c>BRANETO_PIPE</c>, else <c>braneto-main</c>, else the pipe of a window whose process is alive.
-    /// </summary>
+    /// <summary>Names this window's pipe where a second start of its data folder asks for it.</summary>
+    public static void NamePipe(IServiceProvider services) =>
+        Storage.Try(() => File.WriteAllText(Path.Combine(AppPaths.DataDirectory, PipeFile),
+            AgentHooks.PipeFor(services.GetRequiredService<BackgroundHost>().PipeName)));
+
+    /// <summary>The pipe the running window of this data folder named; null while it has named none.</summary>
     private static string? RunningPipe()
     {
-        if (Environment.GetEnvironmentVariable(TerminalEnvironment.Pipe) is { Length: > 0 } named)
-        {
-            return named;
-        }
-
         try
         {
-            var pipes = OperatingSystem.IsWindows()
-                ? Directory.GetFiles(@"\\.\pipe\", PipeNames.Prefix + "*").Select(Path.GetFileName).OfType<string>().ToList()
-                : Directory.GetFiles(Path.GetTempPath(), PipeFiles.SocketPrefix + PipeNames.Prefix + "*")
-                .Select(file => Path.GetFileName(file)[PipeFiles.SocketPrefix.Length..])
-                .ToList();
-            return pipes.Contains(MainPipe)
-                ? MainPipe
-                : pipes.FirstOrDefault(pipe => int.TryParse(pipe[PipeNames.Prefix.Length..], out var pid) && PipeFiles.IsRunning(pid));
+            return File.ReadAllText(Path.Combine(AppPaths.DataDirectory, PipeFile));
         }
         catch (Exception e) when (Storage.IsFileError(e))
         {

@@ -43,6 +43,7 @@ internal static class Program
         }
 
         using var provider = services.BuildServiceProvider();
+        OpenFolder.NamePipe(provider);
         var settings = provider.GetRequiredService<ISettingsStore>();
         window.SetZoom(settings.Current.Interface.Zoom);
         // A zoom change saved from the settings has to reach the window as well.
