@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Windows;
 using Braneto.Linux.Internal;
 using Braneto.Shared;
@@ -5,7 +6,7 @@ using Braneto.Shared;
 namespace Braneto.Desktop;
 
 /// <summary>The Windows program's start: a second start hands its folder to the running one and
-/// ends; the first opens the window.</summary>
+/// ends; the first asks once whether there's a newer version, then opens the window.</summary>
 public partial class App : Application
 {
     private static readonly TimeSpan HandOverTimeout = TimeSpan.FromSeconds(30);
@@ -16,7 +17,7 @@ public partial class App : Application
     /// <summary>The folder the program was started in, or was asked to open.</summary>
     public static string StartFolder { get; private set; } = "";
 
-    protected override void OnStartup(StartupEventArgs e)
+    protected override async void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
         CrashLog.Install("crash.log");
@@ -27,8 +28,36 @@ public partial class App : Application
             Shutdown();
             return;
         }
+        var update = new StartupUpdateWindow();
+        if (await new StartupUpdateGate(UpdateParts(), update).RunAsync())
+        {
+            Shutdown();
+            return;
+        }
         MainWindow = new MainWindow();
         MainWindow.Show();
+        update.Close();
+    }
+
+    /// <summary>What the startup update check works with: this program's folder and version, the signed manifest and
+    /// its Windows package, the download and its hash, the background host, this program's other instances, and Setup.</summary>
+    private static StartupUpdateParts UpdateParts()
+    {
+        var download = UpdateDownload.Create();
+        var installer = new WindowsUpdateInstaller();
+        return new StartupUpdateParts(
+            AppContext.BaseDirectory,
+            AppVersion.Current,
+            UpdateCheck.FetchAsync,
+            manifest => UpdateCheck.Package(manifest, linux: false),
+            download.DownloadAsync,
+            UpdateDownload.IsIntact,
+            HostClient.HasKeptShells,
+            () => Process.GetProcessesByName(Process.GetCurrentProcess().ProcessName).Length > 1,
+            HostClient.StopIdleHost,
+            file => installer.InstallAsync(file, CancellationToken.None),
+            () => DateTimeOffset.Now,
+            Task.Delay);
     }
 
     protected override void OnExit(ExitEventArgs e)

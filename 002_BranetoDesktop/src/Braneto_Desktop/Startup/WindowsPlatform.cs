@@ -23,10 +23,26 @@ internal sealed class WindowsPlatform : IPageSink, IAppWindow, IFileDialogs, IDe
 
     public WindowsPlatform(MainWindow window) => this.window = window;
 
+    private readonly Lock _sending = new();
+
+    /// <summary>What the host sent before the page could hear it, in order; null once the page is ready.</summary>
+    private List<string>? _held = [];
+
+    /// <summary>Hands the page a message, from any thread. Until the page is ready it is held, and sent then.</summary>
     public void Send(string json)
     {
-        window.Dispatcher.InvokeAsync(() => window.PostToPage(json));
+        lock (_sending)
+        {
+            if (_held is { } held)
+            {
+                held.Add(json);
+                return;
+            }
+        }
+        Post(json);
     }
+
+    private void Post(string json) => window.Dispatcher.InvokeAsync(() => window.PostToPage(json));
 
     public bool PrefersLight => Microsoft.Win32.Registry.GetValue(
         PersonalizeKey, AppsUseLightTheme, 0) is int mode && mode == 1;
@@ -44,7 +60,15 @@ internal sealed class WindowsPlatform : IPageSink, IAppWindow, IFileDialogs, IDe
     public void Quit() => window.Dispatcher.BeginInvoke(window.RequestQuit);
 
     public void ShowBadge(int count) => window.ShowBadge(count);
-    public void PageReady() => window.RevealPage();
+    public void PageReady()
+    {
+        lock (_sending)
+        {
+            foreach (var json in _held ?? []) Post(json);
+            _held = null;
+        }
+        window.RevealPage();
+    }
 
     /// <summary>The page as WebView2 last drew it, a base64 JPEG; empty before there is a page.</summary>
     public async Task<string> CapturePageAsync()
