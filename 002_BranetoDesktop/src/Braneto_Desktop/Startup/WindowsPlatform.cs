@@ -23,24 +23,11 @@ internal sealed class WindowsPlatform : IPageSink, IAppWindow, IFileDialogs, IDe
 
     public WindowsPlatform(MainWindow window) => this.window = window;
 
-    private readonly Lock _sending = new();
-
-    /// <summary>What the host sent before the page could hear it, in order; null once the page is ready.</summary>
-    private List<string>? _held = [];
+    /// <summary>What the host sent before the page could hear it, sent once the page is ready.</summary>
+    private readonly HeldMessages _held = new();
 
     /// <summary>Hands the page a message, from any thread. Until the page is ready it is held, and sent then.</summary>
-    public void Send(string json)
-    {
-        lock (_sending)
-        {
-            if (_held is { } held)
-            {
-                held.Add(json);
-                return;
-            }
-        }
-        Post(json);
-    }
+    public void Send(string json) => _held.Send(json, Post);
 
     private void Post(string json) => window.Dispatcher.InvokeAsync(() => window.PostToPage(json));
 
@@ -62,11 +49,7 @@ internal sealed class WindowsPlatform : IPageSink, IAppWindow, IFileDialogs, IDe
     public void ShowBadge(int count) => window.ShowBadge(count);
     public void PageReady()
     {
-        lock (_sending)
-        {
-            foreach (var json in _held ?? []) Post(json);
-            _held = null;
-        }
+        _held.Release(Post);
         window.RevealPage();
     }
 

@@ -5,6 +5,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using Braneto.Desktop;
 using Braneto.Desktop.Messaging;
+using Braneto.Desktop.Platform;
 using Braneto.Desktop.Services;
 using Braneto.Linux.Internal;
 
@@ -28,10 +29,8 @@ internal sealed class LinuxWindow
     /// <summary>The longest the last layout snapshot may delay the close before the page is abandoned.</summary>
     private static readonly TimeSpan SnapshotWait = TimeSpan.FromSeconds(1.5);
 
-    private readonly Lock _sending = new();
-
-    /// <summary>What the host sent before the page could hear it, in order; null once the page is ready.</summary>
-    private List<string>? _held = [];
+    /// <summary>What the host sent before the page could hear it, sent once the page is ready.</summary>
+    private readonly HeldMessages _held = new();
 
     private PhotinoWindow _window;
     private PhotinoPlatform _platform;
@@ -46,17 +45,10 @@ internal sealed class LinuxWindow
     private volatile bool _closed;
 
     /// <summary>Hands the page a message, from any thread. Until the page is ready it is held, and sent then.</summary>
-    public void Send(string json)
-    {
-        lock (_sending)
-        {
-            if (_held is { } held)
-            {
-                held.Add(json);
-                return;
-            }
-        }
+    public void Send(string json) => _held.Send(json, SendNow);
 
+    private void SendNow(string json)
+    {
         if (!_closed)
         {
             _window.SendWebMessage(json);
@@ -96,7 +88,7 @@ internal sealed class LinuxWindow
         platform.QuitRequested += RequestQuit;
         platform.Loaded += () => OnWindow(() =>
         {
-            Release();
+            _held.Release(SendNow);
             PostState();
         });
         page.Start();
@@ -193,20 +185,6 @@ internal sealed class LinuxWindow
         using (document)
         {
             _page.OnMessage(document.RootElement, null);
-        }
-    }
-
-    /// <summary>Sends what was held for the page, in order, and lets later messages straight through.</summary>
-    private void Release()
-    {
-        lock (_sending)
-        {
-            foreach (var json in _held ?? [])
-            {
-                _window.SendWebMessage(json);
-            }
-
-            _held = null;
         }
     }
 
