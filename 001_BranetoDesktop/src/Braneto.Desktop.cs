@@ -144,16 +144,24 @@ internal sealed class AgentHooks : IDisposable
     {
         while (!_stop.IsCancellationRequested)
         {
-            var server = new NamedPipeServerStream(
-                PipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
-                PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-            try { await server.WaitForConnectionAsync(_stop.Token).ConfigureAwait(false); }
-            catch (OperationCanceledException) { await server.DisposeAsync().ConfigureAwait(false); return; }
+            NamedPipeServerStream? server = null;
+            try
+            {
+                server = new NamedPipeServerStream(
+                    PipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
+                    PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+                await server.WaitForConnectionAsync(_stop.Token).ConfigureAwait(false);
+            }
+            catch (OperationCanceledException)
+            {
+                if (server is not null) await server.DisposeAsync().ConfigureAwait(false);
+                return;
+            }
             // A failed listen (another endpoint of this pipe, a full table) would
             // otherwise spin a core flat out.
-            catch (IOException)
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
-                await server.DisposeAsync().ConfigureAwait(false);
+                if (server is not null) await server.DisposeAsync().ConfigureAwait(false);
                 try { await Task.Delay(ListenRetry, _stop.Token).ConfigureAwait(false); }
                 catch (OperationCanceledException) { return; }
                 continue;
