@@ -285,7 +285,7 @@ internal sealed class FilesHandler(PageChannel page, Sftp sftp, FileCopies copie
                 : Here(m.Op, path, m.To);
             page.Post(new FilesDone(m.RequestId, result));
         }
-        catch (Exception error) when (error is IOException or Win32Exception)
+        catch (Exception error) when (error is IOException or Win32Exception or UnauthorizedAccessException)
         {
             page.Post(new FilesFailed(m.RequestId, error.Message));
         }
