@@ -67,7 +67,13 @@ internal sealed class FileSearch(Services.IProcessRunner runner)
                         "",
                         null)),
                 options)
-            { ShouldIncludePredicate = (ref FileSystemEntry e) => Matches(e.FileName, text) };
+            {
+                ShouldIncludePredicate = (ref FileSystemEntry e) =>
+                {
+                    cancel.ThrowIfCancellationRequested();
+                    return Matches(e.FileName, text);
+                }
+            };
             foreach (FoundEntry item in hits)
             {
                 cancel.ThrowIfCancellationRequested();
