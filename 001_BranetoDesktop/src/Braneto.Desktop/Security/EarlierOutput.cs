@@ -90,7 +90,7 @@ internal sealed partial class EarlierOutput
     {
         if (!ValidId().IsMatch(id)) return Array.Empty<string>();
         using var scope = _gate.EnterScope();
-        return LinesLocked(id);
+        return LinesLocked(id).ToList();
     }
 
     /// <summary>The newest <paramref name="count"/> lines.</summary>
@@ -226,7 +226,7 @@ internal sealed partial class EarlierOutput
         foreach (var id in Ids())
         {
             List<string> lines;
-            using (_gate.EnterScope()) lines = LinesLocked(id);
+            using (_gate.EnterScope()) lines = LinesLocked(id).ToList();
             var matches = new List<int>();
             for (var i = 0; i < lines.Count; i++) if (lines[i].Contains(text, StringComparison.OrdinalIgnoreCase)) matches.Add(i);
             if (matches.Count > 0) hits.Add(new(id, Around(lines, matches.Skip(Math.Max(0, matches.Count - MaxShownHits)).ToList()), matches.Count));
