@@ -52,28 +52,6 @@ public async Task<ProcessResult> RunAsync(
 {
     using var process = Start(request);
 
-    // Input goes in first, as bytes and then as text. A request with a
-    // DoneWhen keeps stdin open, since the tool answers without exiting.
-    if (request.InputBytes is { } bytes)
-    {
-        await process.StandardInput.BaseStream.WriteAsync(bytes, cancel)
-            .ConfigureAwait(false);
-
-        await process.StandardInput.BaseStream.FlushAsync(cancel)
-            .ConfigureAwait(false);
-    }
-
-    if (request.Input is { } text)
-    {
-        await process.StandardInput.WriteAsync(text).ConfigureAwait(false);
-        await process.StandardInput.FlushAsync(cancel).ConfigureAwait(false);
-    }
-
-    if (request.DoneWhen is null)
-    {
-        process.StandardInput.Close();
-    }
-
     var error = ReadErrorAsync(process.StandardError, MaxErrorChars);
 
     using var timeout = CancellationTokenSource
@@ -82,11 +60,38 @@ public async Task<ProcessResult> RunAsync(
 
     try
     {
-        var (output, truncated, done) = await ReadOutputAsync(
+        var reading = ReadOutputAsync(
             process.StandardOutput.BaseStream,
             request.MaxOutputBytes,
             request.DoneWhen,
-            timeout.Token).ConfigureAwait(false);
+            timeout.Token);
+
+        // Input goes in while output is read, as bytes and then as text. A
+        // request with a DoneWhen keeps stdin open, since the tool answers
+        // without exiting.
+        if (request.InputBytes is { } bytes)
+        {
+            await process.StandardInput.BaseStream
+                .WriteAsync(bytes, timeout.Token).ConfigureAwait(false);
+
+            await process.StandardInput.BaseStream.FlushAsync(timeout.Token)
+                .ConfigureAwait(false);
+        }
+
+        if (request.Input is { } text)
+        {
+            await process.StandardInput.WriteAsync(
+                text.AsMemory(), timeout.Token).ConfigureAwait(false);
+            await process.StandardInput.FlushAsync(timeout.Token)
+                .ConfigureAwait(false);
+        }
+
+        if (request.DoneWhen is null)
+        {
+            process.StandardInput.Close();
+        }
+
+        var (output, truncated, done) = await reading.ConfigureAwait(false);
 
         if (truncated || done)
         {
