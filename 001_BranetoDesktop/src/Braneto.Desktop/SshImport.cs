@@ -272,7 +272,10 @@ internal static partial class SshImport
             System.Globalization.CultureInfo.InvariantCulture, out var p) ? PortOf(p) : null;
 
         // The setting may carry more after a colon; the key is what comes first.
-        var key = Value("S:\"Identity Filename V2\"")?.Split(':').FirstOrDefault();
+        // A drive letter's colon is part of the path and is passed over.
+        var identity = Value("S:\"Identity Filename V2\"");
+        var colon = identity?.IndexOf(':', identity is [_, ':', ..] ? 2 : 0) ?? -1;
+        var key = colon >= 0 ? identity![..colon] : identity;
 
         var user = Value("S:\"Username\"");
         return new(Sources.SecureCrt, name, host, user is { Length: > 0 } ? user : null, port,
