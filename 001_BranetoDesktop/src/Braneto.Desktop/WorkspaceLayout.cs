@@ -75,6 +75,12 @@ internal static partial class WorkspaceLayout
         {
             var stream = new YamlStream();
             stream.Load(new StringReader(yaml));
+            if (stream.Documents.Count > 0 && ExpandedSize(stream.Documents[0].RootNode,
+                    new(ReferenceEqualityComparer.Instance)) > (double)yaml.Length * MaxTerminals)
+            {
+                warnings.Add("The aliases in the file repeat too much to be read.");
+                return false;
+            }
             root = stream.Documents.Count == 0 ? null : ToJson(stream.Documents[0].RootNode);
             return true;
         }
@@ -220,6 +226,22 @@ internal static partial class WorkspaceLayout
     /// <summary>Trimmed text of a value, or null when absent or blank.</summary>
     static string? Text(JsonObject node, string key) =>
         node[key] is JsonValue { } value ? value.ToString().Trim() is { Length: > 0 } text ? text : null : null;
+
+    /// <summary>How many nodes a YAML node becomes once its aliases are written out, counted once per shared node.</summary>
+    static double ExpandedSize(YamlNode node, Dictionary<YamlNode, double> sizes)
+    {
+        if (sizes.TryGetValue(node, out var size))
+            return size;
+        sizes[node] = double.PositiveInfinity; // a node that holds itself never ends
+        size = 1 + node switch
+        {
+            YamlMappingNode mapping => mapping.Children.Sum(kv =>
+                ExpandedSize(kv.Key, sizes) + ExpandedSize(kv.Value, sizes)),
+            YamlSequenceNode sequence => sequence.Children.Sum(child => ExpandedSize(child, sizes)),
+            _ => 0,
+        };
+        return sizes[node] = size;
+    }
 
     /// <summary>YAML as JSON; scalars that aren't plain numbers or plain nulls are kept as text.</summary>
     static JsonNode? ToJson(YamlNode node) => node switch
