@@ -88,13 +88,14 @@ public class HistoryTests
         {
             host.OnMessage(Msg(new { type = "history:command", entry = new { command = "git status", at = Now, exitCode = 0, cwd = "/src" } }), null);
             host.OnMessage(Msg(new { type = "history:command", entry = new { command = "export GH_TOKEN=" + Token, at = Now + 1 } }), null);
+            host.OnMessage(Msg(new { type = "history:command", entry = new { command = "$c = New-Object PSCredential \"svc\", 'swordfish'", at = Now + 2 } }), null);
             host.OnMessage(Msg(new { type = "history:command", entry = new { command = "too old", at = Now - (long)TimeSpan.FromDays(31).TotalMilliseconds } }), null);
         }
         finally { host.OnMessage(Msg(new { type = "settings:save", group = "session", values = session }), null); }
 
-        Assert.Equal(["git status", "export GH_TOKEN=[redacted]"], Commands(platform, host));
+        Assert.Equal(["git status", "export GH_TOKEN=[redacted]", "$c = New-Object PSCredential \"svc\", '[redacted]'"], Commands(platform, host));
         var answer = await platform.Services.GetRequiredService<PageApi>().HandleAsync(new JsonObject { ["v"] = 1, ["api"] = "history", ["query"] = "", ["limit"] = 30 });
-        Assert.Equal(["export GH_TOKEN=[redacted]", "git status"], answer["result"]!.AsArray().Select(e => e!["command"]!.GetValue<string>()));
+        Assert.Equal(["$c = New-Object PSCredential \"svc\", '[redacted]'", "export GH_TOKEN=[redacted]", "git status"], answer["result"]!.AsArray().Select(e => e!["command"]!.GetValue<string>()));
     }
 
     [Fact]

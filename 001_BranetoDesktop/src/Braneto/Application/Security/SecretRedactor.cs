@@ -103,7 +103,7 @@ internal static partial class SecretRedactor
     /// values, and the user comes <i>first</i>, so the secret is the second.
     /// </summary>
     [GeneratedRegex(
-        @"\bPSCredential\]?(?:::new)?[ \t]*\([ \t]*(?:""[^""\n]*""|'[^'\n]*'|\$[\w:]+)[ \t]*,[ \t]*" + Value,
+        @"\bPSCredential\]?(?:::new)?[ \t]*\(?[ \t]*(?:""[^""\n]*""|'[^'\n]*'|\$[\w:]+)[ \t]*,[ \t]*" + Value,
         RegexOptions.IgnoreCase)]
     private static partial Regex PsCredential();
 
