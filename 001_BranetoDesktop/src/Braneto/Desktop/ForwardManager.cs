@@ -79,9 +79,12 @@ internal sealed class ForwardManager(Action<string, string, string?> changed) : 
         // when Stop already took the entry, the exit is the stop; otherwise ssh ended by itself
         process.Exited += (_, _) =>
         {
-            bool ownStop = !_running.TryRemove(id, out _);
-            changed(id, ownStop ? "stopped" : "failed", ownStop
-                ? null : lastError ?? $"ssh exited ({process.ExitCode})");
+            bool ownStop = !_running.TryRemove(new KeyValuePair<string, Process>(id, process));
+            if (!ownStop || !_running.ContainsKey(id))
+            {
+                changed(id, ownStop ? "stopped" : "failed", ownStop
+                    ? null : lastError ?? $"ssh exited ({process.ExitCode})");
+            }
             process.Dispose();
         };
         // still alive after the settle time: the forward is up
