@@ -213,6 +213,13 @@ public class GitTests
         Assert.Contains(found.GetProperty("commits").EnumerateArray(), c => c.GetProperty("commit").GetProperty("subject").GetString() == "thread the needle");
         var code = View("gitview:searchCode", new { root = _repo, query = "needle" });
         Assert.Contains(code.GetProperty("commits").EnumerateArray(), c => c.GetProperty("lines").EnumerateArray().Any(l => l.GetProperty("text").GetString() == "a needle here"));
+
+        // Parentheses and the other extended-regex characters are searched as they are written.
+        Write("c.txt", "call(needle)\n");
+        Git(_repo, "add", "c.txt");
+        Git(_repo, "commit", "-q", "-m", "call it");
+        var call = View("gitview:searchCode", new { root = _repo, query = "call(" });
+        Assert.Contains(call.GetProperty("commits").EnumerateArray(), c => c.GetProperty("lines").EnumerateArray().Any(l => l.GetProperty("text").GetString() == "call(needle)"));
     }
 
     [Fact]

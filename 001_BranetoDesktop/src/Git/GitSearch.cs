@@ -33,7 +33,6 @@ internal static partial class GitSearch
     const int LinesPerFile = 5;
     const int MaxCommits = 30;
     const int MaxRefs = 50;
-    const int MaxCodeCommits = 40;
     const int LinesPerCommit = 3;
     const int MaxLineChars = 300;
     const int ShortHash = 7;
@@ -71,7 +70,7 @@ internal static partial class GitSearch
     }
 
     /// <summary>The characters <c>-G</c> would read as regex syntax.</summary>
-    [GeneratedRegex(@"[.\[\]\\*^$]")]
+    [GeneratedRegex(@"[.\[\]\\*^$(){}+?|]")]
     private static partial Regex RegexSpecial();
 
     /// <summary>The single-line needle both the grep and the pickaxe search.</summary>
@@ -232,7 +231,7 @@ internal static partial class GitSearch
         }
         var more = pageCommits.Count > CodeBatch;
         var args = new List<string> {
-            "log", CodeFormat, "--decorate=full", $"-n{MaxCodeCommits}", IgnoreCase,
+            "log", CodeFormat, "--decorate=full", $"-n{CodeBatch}", IgnoreCase,
             "-G" + RegexSpecial().Replace(text, "\\$0"),
             "-p", "--unified=0", "--no-prefix", "--no-ext-diff", GitView.CheckHash(pageCommits[0].Hash),
         };
