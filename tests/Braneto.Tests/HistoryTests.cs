@@ -145,6 +145,19 @@ public class HistoryTests
         var real = Remove(dryRun: false);
         Assert.Equal((1, 1), (real.GetProperty("closed").GetInt32(), real.GetProperty("commands").GetInt32()));
         Assert.Equal((0, 0), (Count("closed"), Count("commands")));
+
+        // Trimming closed logs' earlier output, narrowed to one workspace, leaves the other workspace's.
+        foreach (var ws in new[] { "a", "b" })
+        {
+            host.OnMessage(Msg(new { type = "earlier:add", id = "pane-" + ws, lines = new[] { "out " + ws } }), null);
+            host.OnMessage(Msg(new { type = "history:add", entry = new { id = "tab-" + ws, wsName = ws, earlier = "pane-" + ws, closedAt = Now } }), null);
+        }
+        Ask(platform, host, new { type = "history:remove", requestId = "r", dryRun = false,
+            plan = new { kinds = new[] { "closedEarlier" }, workspaces = new[] { "a" } } }, "history:removed");
+        string[] Tail(string id) => [.. Ask(platform, host, new { type = "earlier:tail", requestId = "t", id, count = 5 }, "earlier:tail",
+            m => m.TryGetProperty("lines", out _)).GetProperty("lines").EnumerateArray().Select(l => l.GetString()!)];
+        Assert.Empty(Tail("pane-a"));
+        Assert.Equal(["out b"], Tail("pane-b"));
     }
 
     [Fact]

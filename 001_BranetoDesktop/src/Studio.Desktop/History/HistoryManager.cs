@@ -230,7 +230,9 @@ internal sealed class HistoryManager(
                        + (keepOutput ? TakeOutput(entry, node, dryRun) : entry.Bytes);
                 if (!dryRun && !keepOutput) Closed.Delete(entry.Id);
             }
-            else if (scope.Kinds.Contains(Kinds.ClosedEarlier) && earlierPath != null)
+            else if (scope.Kinds.Contains(Kinds.ClosedEarlier) && earlierPath != null
+                && (!scope.Narrowed || Text(node, Entry.Workspace) is { } tws && scope.Workspaces.Contains(tws)
+                    || TagsOf(node).Any(scope.Tags.Contains)))
             {
                 var (dropped, size) = Earlier.DropBefore(earlierPath, scope.Before, dryRun);
                 if (dropped > 0) { trimmed++; bytes += size; }
