@@ -206,7 +206,9 @@ internal sealed class ChangeStore(long maxBytes)
 
                 Blob? before = watch.Copies.GetValueOrDefault(path)
                     ?? (created && !watch.WasThere(path) ? Blob.Missing : null);
-                Blob after = Blob.Read(path, max);
+                Blob after;
+                try { after = Blob.Read(path, max); }
+                catch (Exception ex) when (Storage.IsFileError(ex)) { continue; }
                 if (before is { Exists: false } && !after.Exists) continue; // made and gone again
                 found.Add((path, before, after));
             }
