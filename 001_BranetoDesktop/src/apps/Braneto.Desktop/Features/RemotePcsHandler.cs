@@ -308,7 +308,10 @@ internal sealed partial class RemotePcsHandler : IMessageHandler, IStartable, ID
         catch (Exception ex) when (ex is WebSocketException or IOException or OperationCanceledException
                                        or System.Security.Authentication.AuthenticationException)
         {
-            stop.Dispose();
+            if (_watches.TryGetValue(m.Tab, out var stored) && stored.Stop == stop)
+                Unwatch(m.Tab);
+            else
+                stop.Dispose();
             _page.Post(new PcLost(m.Tab, pc.Name + " can’t be reached now."));
         }
     }
