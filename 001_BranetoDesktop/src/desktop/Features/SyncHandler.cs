@@ -85,7 +85,8 @@ internal sealed class SyncHandler : IMessageHandler, IDisposable
         {
             code = work();
         }
-        catch (Exception e) when (Storage.IsFileError(e) || e is System.Security.Cryptography.CryptographicException)
+        catch (Exception e) when (Storage.IsFileError(e) || e is System.Security.Cryptography.CryptographicException
+                                  || e is InvalidOperationException)
         {
             error = e.Message;
         }
