@@ -172,6 +172,7 @@ internal sealed class HistorySync(Vault vault, CommandHistory history)
             var config = LoadConfig() ?? throw new IOException("Sync isn't on.");
             var dir = SyncDir(config.Folder);
             SyncNow();
+            if (_error is not null || vault.IsLocked) throw new IOException(_error ?? "History is locked.");
             var key = System.Security.Cryptography.RandomNumberGenerator.GetBytes(KeyBytes);
             // Ourselves first and the others' out after: a run cut between the two leaves the old PCs' history somewhere, not nowhere.
             WriteCheck(dir, key);
