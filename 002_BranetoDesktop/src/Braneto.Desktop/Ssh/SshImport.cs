@@ -74,7 +74,7 @@ internal static partial class SshImport
         var host = SecureCrtValue(@"S:""Hostname""");
         if (host is not { Length: > 0 } || protocol is not ("SSH2" or "SSH1")) return null;
         var port = int.TryParse(SecureCrtValue(@"D:""[SSH2] Port"""), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var portNumber) ? PortOf(portNumber) : null;
-        var key = SecureCrtValue(@"S:""Identity Filename V2""")?.Split(':').FirstOrDefault();
+        var key = SecureCrtValue(@"S:""Identity Filename V2""") is { } identity ? identity[..(identity.IndexOf(':', Math.Min(2, identity.Length)) is var colon and >= 0 ? colon : identity.Length)] : null;
         var user = SecureCrtValue(@"S:""Username""");
         return new ImportedHost("SecureCRT", name, host, user is { Length: > 0 } ? user : null, port, string.IsNullOrEmpty(key) ? null : key);
 
