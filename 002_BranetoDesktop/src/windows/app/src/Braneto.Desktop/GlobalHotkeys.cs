@@ -63,7 +63,7 @@ internal sealed class GlobalHotkeys : IDisposable
                 default: return null;
             }
         }
-        return Enum.TryParse<Key>(parts[^1], ignoreCase: true, out var key)
+        return Enum.TryParse<Key>(parts[^1] is [>= '0' and <= '9'] ? "D" + parts[^1] : parts[^1], ignoreCase: true, out var key)
             && KeyInterop.VirtualKeyFromKey(key) is var virtualKey and > 0
             ? (modifiers, (uint)virtualKey)
             : null;
