@@ -122,8 +122,8 @@ internal sealed class TrayIcon : IDisposable
             var mouse = lParam.ToInt32() & LowWord;
             if (mouse == WM_CONTEXTMENU)
             {
-                ShowMenu(hwnd, (short)(wParam.ToInt32() & LowWord),
-                    (short)(wParam.ToInt32() >> HighWordShift));
+                ShowMenu(hwnd, unchecked((short)((int)wParam.ToInt64() & LowWord)),
+                    unchecked((short)((int)wParam.ToInt64() >> HighWordShift)));
             }
             else if (mouse is NIN_SELECT or NIN_KEYSELECT)
             {
