@@ -37,6 +37,7 @@ public class AgentProgramTests
         Assert.True(terminal.Pty.Exited.Wait(TimeSpan.FromSeconds(20)));
         Assert.Equal(0, terminal.Pty.Exited.Result);
         terminal.WaitFor("hunter2");
+        Assert.DoesNotContain("Password:hunter2", terminal.Seen); // typed unseen: only the answer shows
     }
 
     [Fact]

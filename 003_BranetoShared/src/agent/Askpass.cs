@@ -1,5 +1,7 @@
 using System.ComponentModel;
 using System.Diagnostics;
+using System.Runtime.InteropServices;
+using Microsoft.Win32.SafeHandles;
 using System.Runtime.Versioning;
 using System.Text;
 using Braneto.Desktop;
@@ -31,6 +33,35 @@ internal static class Askpass
     private const string WindowsConsoleOut = "CONOUT$";
     private const string WindowsConsoleIn = "CONIN$";
     private const string UnixTerminal = "/dev/tty";
+    private const uint EnableEchoInput = 0x0004;
+
+    [DllImport("kernel32.dll", SetLastError = true)]
+    private static extern bool GetConsoleMode(SafeFileHandle handle, out uint mode);
+
+    [DllImport("kernel32.dll", SetLastError = true)]
+    private static extern bool SetConsoleMode(SafeFileHandle handle, uint mode);
+
+    /// <summary>Turn the terminal's echo of typed characters on or off; true when it changed.</summary>
+    private static bool SetEcho(Stream terminal, bool on)
+    {
+        try
+        {
+            if (OperatingSystem.IsWindows())
+            {
+                SafeFileHandle handle = ((FileStream)terminal).SafeFileHandle;
+                if (!GetConsoleMode(handle, out uint mode)) return false;
+                return SetConsoleMode(handle, on ? mode | EnableEchoInput : mode & ~EnableEchoInput);
+            }
+            using var stty = Process.Start(new ProcessStartInfo("/bin/sh", ["-c", on ? "stty echo < /dev/tty" : "stty -echo < /dev/tty"])
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+            })!;
+            stty.WaitForExit();
+            return stty.ExitCode == 0;
+        }
+        catch (Win32Exception) { return false; }
+    }
 
     public static int Run(string[] args)
     {
@@ -110,8 +141,15 @@ internal static class Askpass
             // terminal.
             using var writer = new StreamWriter(new FileStream(outPath, FileMode.Open, FileAccess.Write), Utf8Output.Encoding) { AutoFlush = true };
             using var terminalIn = new StreamReader(new FileStream(inPath, FileMode.Open, FileAccess.Read), Encoding.UTF8);
+            // A secret is typed unseen; an answer such as "yes" stays on the screen.
+            bool echoOff = IsSecretPrompt(prompt) && SetEcho(terminalIn.BaseStream, false);
             writer.Write(prompt);
-            string? answer = terminalIn.ReadLine();
+            string? answer;
+            try { answer = terminalIn.ReadLine(); }
+            finally
+            {
+                if (echoOff) { SetEcho(terminalIn.BaseStream, true); writer.Write("\n"); }
+            }
             if (answer is null) return 1; // ctrl-d — ssh was told nothing, so it says so
             Console.Out.Write(answer + "\n");
             return 0;
