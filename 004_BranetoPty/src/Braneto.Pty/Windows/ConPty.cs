@@ -14,6 +14,7 @@ public sealed class ConPty : IPty
 {
     private readonly SafeWaitHandle _process;
     private IntPtr _pseudoConsole;
+    private readonly Lock _pseudoConsoleLock = new();
     private readonly RegisteredWaitHandle _exitWait;
     private readonly TaskCompletionSource<int> _exited = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
@@ -127,10 +128,14 @@ public sealed class ConPty : IPty
 
     public void Resize(int columns, int rows)
     {
-        var pseudoConsole = _pseudoConsole;
-        if (pseudoConsole == IntPtr.Zero) return;
+        int hr;
+        lock (_pseudoConsoleLock)
+        {
+            var pseudoConsole = _pseudoConsole;
+            if (pseudoConsole == IntPtr.Zero) return;
 
-        var hr = Native.ResizePseudoConsole(pseudoConsole, ToCoord(columns, rows));
+            hr = Native.ResizePseudoConsole(pseudoConsole, ToCoord(columns, rows));
+        }
         if (hr != 0) Marshal.ThrowExceptionForHR(hr);
     }
 
@@ -169,8 +174,11 @@ public sealed class ConPty : IPty
 
     private void ClosePseudoConsoleOnce()
     {
-        var pseudoConsole = Interlocked.Exchange(ref _pseudoConsole, IntPtr.Zero);
-        if (pseudoConsole != IntPtr.Zero) Native.ClosePseudoConsole(pseudoConsole);
+        lock (_pseudoConsoleLock)
+        {
+            var pseudoConsole = Interlocked.Exchange(ref _pseudoConsole, IntPtr.Zero);
+            if (pseudoConsole != IntPtr.Zero) Native.ClosePseudoConsole(pseudoConsole);
+        }
     }
 
     private static Native.COORD ToCoord(int columns, int rows) => new()
