@@ -292,7 +292,7 @@ internal sealed class AgentHooks : IDisposable
                 Text(message, "folder"),
                 // A prompt this long is not kept.
                 Text(message, "prompt") is { Length: <= 4001 } prompt ? prompt : null,
-                Text(message, AgentFolder) == "codex" ? "codex" : "claude");
+                Text(message, "agent") == "codex" ? "codex" : "claude");
         }
         catch (Exception ex) when (ex is JsonException or FormatException or InvalidOperationException)
         {

@@ -43,9 +43,9 @@ internal sealed partial class DynamicSources
     /// <summary>The shell offered inside a container or pod: bash when it has it, sh when it doesn't.</summary>
     private const string BestShell = "sh -c \"if command -v bash >/dev/null 2>&1; then exec bash; else exec sh; fi\"";
 
-    private readonly IProcessRunner process;
+    private readonly IProcessRunner runner;
 
-    public DynamicSources(IProcessRunner runner) => process = runner;
+    public DynamicSources(IProcessRunner runner) => this.runner = runner;
 
     /// <summary>
     /// A name safe to pass to a shell command unquoted: letters, digits, and <c>._:/@-</c>. A container or pod name from
@@ -72,7 +72,7 @@ internal sealed partial class DynamicSources
     {
         try
         {
-            var result = process.Run(new ProcessRequest(file, args) { Timeout = Timeout });
+            var result = runner.Run(new ProcessRequest(file, args) { Timeout = Timeout });
             return result.Succeeded ? result.Text : null;
         }
         catch (IOException) { return null; }     // not installed: the common case for a backend you don't use

@@ -71,7 +71,7 @@ internal static class GitSnapshots
                 skipped.Count, [.. skipped]);
             var arguments = new List<string> { "-c", "user.name=Braneto", "-c", "user.email=history@braneto.local", "commit-tree", tree };
             if (head is not null) arguments.AddRange(["-p", head]);
-            var write = Encoding.UTF8.GetString(git.WithInput(root, arguments,
+            var commit = Encoding.UTF8.GetString(git.WithInput(root, arguments,
                 JsonSerializer.Serialize(metadata))!).Trim();
             var at = DateTimeOffset.UtcNow;
             var id = Namespace(root) + at.ToUnixTimeMilliseconds().ToString(CultureInfo.InvariantCulture);
@@ -80,7 +80,7 @@ internal static class GitSnapshots
                 at = at.AddMilliseconds(1);
                 id = Namespace(root) + at.ToUnixTimeMilliseconds().ToString(CultureInfo.InvariantCulture);
             }
-            git.Run(root, "update-ref", id, write);
+            git.Run(root, "update-ref", id, commit);
             Expire(root, git, previous, at);
             return Read(root, id, git);
         }

@@ -99,9 +99,9 @@ static class GitCleanup
             && !Protected.Contains(b.Name)
             && worktrees.All(w => w.Branch != b.Name)))
         {
-            var behind = int.Parse(GitView.Text(git, root, [RevList, "--count", baseBranch + GitCommands.Range + branch.Ref]).Trim(), CultureInfo.InvariantCulture);
+            var unmerged = int.Parse(GitView.Text(git, root, [RevList, "--count", baseBranch + GitCommands.Range + branch.Ref]).Trim(), CultureInfo.InvariantCulture);
             var reasons = new List<string>();
-            if (behind == 0)
+            if (unmerged == 0)
             {
                 reasons.Add("merged");
             }
@@ -116,7 +116,7 @@ static class GitCleanup
             }
             if (reasons.Count > 0)
             {
-                candidates.Add(new(branch.Name, reasons, branch.Date, behind, null));
+                candidates.Add(new(branch.Name, reasons, branch.Date, unmerged, null));
             }
         }
         return new(baseBranch, candidates);

@@ -38,8 +38,8 @@ internal static class OneShot
     /// profile supplies an askpass helper for passwords.</summary>
     private static string Ssh(SessionProfile profile, string remoteCommand)
     {
-        bool noPrompt = profile.Environment?.ContainsKey("SSH_ASKPASS") ?? false;
-        string batchMode = noPrompt ? "" : " -o BatchMode=yes";
+        bool hasAskpass = profile.Environment?.ContainsKey("SSH_ASKPASS") ?? false;
+        string batchMode = hasAskpass ? "" : " -o BatchMode=yes";
         string destination = profile.CommandLine[SessionProfiles.SshCommand.Length..].TrimStart();
         return $"{SessionProfiles.SshCommand} -T -o ConnectTimeout={SshConnectSeconds}{batchMode} {destination} {Argument(remoteCommand)}";
     }

@@ -39,7 +39,7 @@ internal static class Api
             // The main window first; if it isn't running, any window still holding
             // its own pipe will answer — an agent needs a window, not THE one.
             return Directory.GetFiles(Path.GetTempPath(), "CoreFxPipe_braneto-*")
-                .Select(CoreFxPipe => Path.GetFileName(CoreFxPipe)["CoreFxPipe_".Length..])
+                .Select(path => Path.GetFileName(path)["CoreFxPipe_".Length..])
                 .FirstOrDefault(pipeName => pipeName == "braneto-main" ||
                     (int.TryParse(pipeName["braneto-".Length..], out int pid) && IsRunning(pid)));
         }

@@ -43,7 +43,6 @@ internal static class Cli
         public const string Workspace = "--workspace";
         public const string Summary = "--summary";
         public const string Step = "--step";
-        public const string Prefix = "--";
         public const string EndOfOptions = "--";
     }
 
@@ -292,7 +291,7 @@ internal static class Cli
     /// </summary>
     public static JsonObject OpenArguments(string[] args)
     {
-        int separator = Array.IndexOf(args, Options.Prefix);
+        int separator = Array.IndexOf(args, Options.EndOfOptions);
         string[] options = separator < 0 ? args : args[..separator];
         string? cwd = Option(options, Options.Cwd);
         string[]? command = separator < 0 ? null : args[(separator + 1)..];

@@ -36,7 +36,7 @@ internal static class ClaudeToolLine
         var searchIn = Rel(Input.Path);
         var command = input?[Input.Command].AsText() ?? "";
         var url = input?[Input.Url].AsText() ?? "";
-        var prompt = input?[Input.Description].AsText() ?? "";
+        var description = input?[Input.Description].AsText() ?? "";
         return name switch
         {
             "Read" or "NotebookRead" => ("Read", path),
@@ -48,7 +48,7 @@ internal static class ClaudeToolLine
             "Bash" or "PowerShell" => (CompactText.CommandVerb(command), CompactText.FirstLine(command)),
             "WebFetch" => ("Web", url),
             "WebSearch" => ("Web", input?[Input.Query].AsText() ?? ""),
-            "Task" or "Agent" => ("Agent", Subagent(input?[Input.SubagentType].AsText(), prompt)),
+            "Task" or "Agent" => ("Agent", Subagent(input?[Input.SubagentType].AsText(), description)),
             "TodoWrite" => ("Plan", "to do list"),
             "ExitPlanMode" => ("Plan", "plan ready for you"),
             "AskUserQuestion" => ("Ask", FirstQuestion(input)),
@@ -68,13 +68,13 @@ internal static class ClaudeToolLine
         var what = call.Verb;
         var result = call.Name switch
         {
-            "Read" or "NotebookRead" => details?[Det.File]?[Det.NumLines].AsLong() is { } lines ? CompactText.LineCount(lines) : null,
+            "Read" or "NotebookRead" => details?[Detail.File]?[Detail.NumLines].AsLong() is { } lines ? CompactText.LineCount(lines) : null,
             "Grep" => SearchResult(details),
-            "Glob" => details?[Det.NumFiles].AsLong() is { } found ? CompactText.FileCount(found) : null,
+            "Glob" => details?[Detail.NumFiles].AsLong() is { } found ? CompactText.FileCount(found) : null,
             "Edit" or "NotebookEdit" or "MultiEdit" => PatchResult(details),
             "Write" => WriteResult(details, ref what),
             "Bash" or "PowerShell" => CommandResult(call.Command, details, output),
-            "WebFetch" => details?[Det.Code].AsLong() is { } code and >= HttpErrors ? $"HTTP {code}" : "fetched",
+            "WebFetch" => details?[Detail.Code].AsLong() is { } code and >= HttpErrors ? $"HTTP {code}" : "fetched",
             "TodoWrite" => call.Progress,
             "AskUserQuestion" => AnswersOf(details),
             _ => null,
@@ -84,27 +84,27 @@ internal static class ClaudeToolLine
 
     /// <summary>The tool's own description of what it did, not a mirror of the terminal.</summary>
     private static string? CommandResult(string? command, JsonObject? details, string? output) =>
-        details is not null && details[Det.Interrupted].AsBool() == true
+        details is not null && details[Detail.Interrupted].AsBool() == true
             ? "stopped"
-            : CompactText.Output(command ?? "", details?[Det.Stdout].AsText() ?? output);
+            : CompactText.Output(command ?? "", details?[Detail.Stdout].AsText() ?? output);
 
     private static string? SearchResult(JsonObject? details)
     {
         if (details is null)
             return null;
-        return details[Det.Mode].AsText() == Det.FilesMode
-            ? details[Det.NumFiles].AsLong() is { } files ? CompactText.FileCount(files) : null
-            : details[Det.NumLines].AsLong() is { } hits ? CompactText.HitCount(hits) : null;
+        return details[Detail.Mode].AsText() == Detail.FilesMode
+            ? details[Detail.NumFiles].AsLong() is { } files ? CompactText.FileCount(files) : null
+            : details[Detail.NumLines].AsLong() is { } hits ? CompactText.HitCount(hits) : null;
     }
 
     private static string? PatchResult(JsonObject? details)
     {
-        if (details?[Det.StructuredPatch] is not JsonArray patch)
+        if (details?[Detail.StructuredPatch] is not JsonArray patch)
             return null;
         var added = 0;
         var removed = 0;
         foreach (var line in patch.OfType<JsonObject>().SelectMany(h =>
-            (h[Det.Lines] as JsonArray)?.Select(l => l.AsText()) ?? []))
+            (h[Detail.Lines] as JsonArray)?.Select(l => l.AsText()) ?? []))
         {
             if (line?.StartsWith('+') == true)
                 added++;
@@ -116,8 +116,8 @@ internal static class ClaudeToolLine
 
     private static string? WriteResult(JsonObject? details, ref string verb)
     {
-        if (details?[Det.Type].AsText() == Det.Create)
-            return "new · " + CompactText.LineCount(CompactText.Lines(details[Det.Content].AsText()));
+        if (details?[Detail.Type].AsText() == Detail.Create)
+            return "new · " + CompactText.LineCount(CompactText.Lines(details[Detail.Content].AsText()));
         verb = "Edit";
         return PatchResult(details);
     }
@@ -151,7 +151,7 @@ internal static class ClaudeToolLine
     /// <summary>The answers the tool wrote back: question text to chosen label.</summary>
     private static string? AnswersOf(JsonObject? details)
     {
-        var answers = (details?[Det.Answers] as JsonObject)
+        var answers = (details?[Detail.Answers] as JsonObject)
             ?.Select(a => a.Value.AsText())
             .OfType<string>()
             .ToList();
@@ -165,7 +165,7 @@ internal static class ClaudeToolLine
     {
         if (input?[Input.Todos] is not JsonArray todos || todos.Count is 0)
             return null;
-        var done = todos.OfType<JsonObject>().Count(t => t[Input.Status].AsText() == Det.Completed);
+        var done = todos.OfType<JsonObject>().Count(t => t[Input.Status].AsText() == Detail.Completed);
         return $"{done} of {todos.Count}";
     }
 
@@ -204,7 +204,7 @@ internal static class ClaudeToolLine
         public const string Status = "status";
     }
 
-    private static class Det
+    private static class Detail
     {
         public const string File = "file";
         public const string NumLines = "numLines";

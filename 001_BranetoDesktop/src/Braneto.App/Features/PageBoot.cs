@@ -51,13 +51,13 @@ internal sealed class PageBoot
             string[] live = await _host.LiveSessionsAsync().ConfigureAwait(false);
             StartupLog.Mark($"boot: the host keeps {live.Length} shell(s)");
 
-            JsonDocument? history = settings.Session.Restore == "scrollback" ? _snapshot.Load() : null;
+            JsonDocument? snapshot = settings.Session.Restore == "scrollback" ? _snapshot.Load() : null;
             try
             {
                 _profiles.Detect();
                 _page.Post(new Boot(
                     settings, _profiles.Summaries(),
-                    saved?.RootElement, history?.RootElement, live,
+                    saved?.RootElement, snapshot?.RootElement, live,
                     // The code leaves this process even on a plain boot: the window shows it once,
                     // and the unhide into that window delivers this very message. The archive count
                     // is how many past codes will still unlock something.
@@ -69,7 +69,7 @@ internal sealed class PageBoot
             }
             finally
             {
-                history?.Dispose();
+                snapshot?.Dispose();
             }
         }
 
@@ -78,9 +78,9 @@ internal sealed class PageBoot
         if (!_fontsSent)
         {
             _fontsSent = true;
-            (IReadOnlyList<string> families, IReadOnlyList<string> mono, IReadOnlyList<string> display) =
+            (IReadOnlyList<string> families, IReadOnlyList<string> mono, IReadOnlyList<string> bold) =
                 await Task.Run(_fonts.Read).ConfigureAwait(false);
-            _page.Post(new Fonts(mono, families, display));
+            _page.Post(new Fonts(mono, families, bold));
         }
     }
 }

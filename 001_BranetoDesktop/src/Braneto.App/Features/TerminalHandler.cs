@@ -56,11 +56,11 @@ sealed class TerminalHandler(Services.PageChannel page, Services.ISettingsStore 
             var (workingDirectory, fellBack) = AppPaths.StartFolder(folder, profile.WorkingDirectory == null ? fallbackCwd : null);
             if (fellBack) page.Post(new ToPage.StartFolder(id, folder, workingDirectory));
             var environment = agents.WithAgent(WithVariables(SessionLaunch.EnvironmentFor(profile, Braneto.Shared.AppVersion.Current), variables), id);
-            var (argument, env) = SessionLaunch.Launch(profile, environment, settings.Current);
-            if (startingIn != null) argument = WslFolders.StartingIn(argument, startingIn);
+            var (commandLine, env) = SessionLaunch.Launch(profile, environment, settings.Current);
+            if (startingIn != null) commandLine = WslFolders.StartingIn(commandLine, startingIn);
             if (ByteStream(profile, output => Output(id, output)) is { } stream) { terminals.Started(id, stream, 0); return; }
             var timer = System.Diagnostics.Stopwatch.StartNew();
-            var (session, pid) = StartShell(id, new(argument, cols, rows, workingDirectory, env), output => Output(id, output), (code, exitedPid) => Exit(id, code, exitedPid));
+            var (session, pid) = StartShell(id, new(commandLine, cols, rows, workingDirectory, env), output => Output(id, output), (code, exitedPid) => Exit(id, code, exitedPid));
             StartupLog.Mark($"shell {id} ({profile.Name}, {session.GetType().Name}) in {timer.ElapsedMilliseconds} ms");
             terminals.Started(id, session, pid);
         }

@@ -194,13 +194,13 @@ internal sealed class CompactCodex : ICompactReader
         foreach (var (fullPath, change) in changes)
         {
             var path = CompactText.Relative(fullPath, _cwd);
-            var (verb, covered) = change?[Fields.Type].AsText() switch
+            var (verb, detail) = change?[Fields.Type].AsText() switch
             {
                 Change.Add => ("Write", "new · " + CompactText.LineCount(CompactText.Lines(change?[Fields.Content].AsText()))),
                 Change.Delete => ("Edit", "deleted"),
                 _ => ("Edit", Counts(change?[Fields.UnifiedDiff].AsText()) ?? "changed"),
             };
-            log.Put(new CompactLine(id + ":" + fullPath, "tool", path, verb, failed ? Types.Failed : covered,
+            log.Put(new CompactLine(id + ":" + fullPath, "tool", path, verb, failed ? Types.Failed : detail,
                 failed, true, null, null, null, null));
         }
     }

@@ -34,20 +34,20 @@ internal sealed class ShellWatch : IDisposable
 
     public bool WasThere(string path) => _before.ContainsKey(path);
 
-    public static ShellWatch Begin(IReadOnlyList<string> named, string claudes,
+    public static ShellWatch Begin(IReadOnlyList<string> named, string cwd,
         IEnumerable<string> listed, bool copy, CopyBudget budget)
     {
         ShellWatch watch = new();
-        string home = claudes is not null && !ChangePaths.IsBroad(claudes) ? claudes : null;
+        string home = cwd is not null && !ChangePaths.IsBroad(cwd) ? cwd : null;
         HashSet<string> dirs = named.Append(home).OfType<string>()
             .Where(f => !ChangePaths.IsBroad(f)).ToHashSet(ChangePaths.Comparer);
-        List<string> sorted = listed.Select(Path.GetDirectoryName).OfType<string>().ToList();
-        List<string> folders = named.Append(home).OfType<string>().Concat(sorted)
+        List<string> listedFolders = listed.Select(Path.GetDirectoryName).OfType<string>().ToList();
+        List<string> folders = named.Append(home).OfType<string>().Concat(listedFolders)
             .Distinct(ChangePaths.Comparer).Where(Directory.Exists).Take(MaxFolders).ToList();
-        HashSet<string> held = sorted.ToHashSet(ChangePaths.Comparer);
+        HashSet<string> held = listedFolders.ToHashSet(ChangePaths.Comparer);
         held.ExceptWith(named.Append(home).OfType<string>());
         watch._newRoots.AddRange(named.Select(ChangePaths.NewRoot).OfType<string>().Distinct(ChangePaths.Comparer));
-        if (claudes is not null) watch.NoteHome(claudes);
+        if (cwd is not null) watch.NoteHome(cwd);
         foreach (string folder in folders)
             watch.Watch(folder, dirs.Contains(folder), copy && !held.Contains(folder), budget);
         if (copy)
@@ -58,9 +58,9 @@ internal sealed class ShellWatch : IDisposable
 
     // What was home before the shell raised a finger: read again at the end, what
     // is not there is what it brought with it.
-    private void NoteHome(string claudes)
+    private void NoteHome(string home)
     {
-        try { foreach (DirectoryInfo d in new DirectoryInfo(claudes).EnumerateDirectories().Take(5000)) _homeDirs.Add(d.FullName); _home = claudes; }
+        try { foreach (DirectoryInfo d in new DirectoryInfo(home).EnumerateDirectories().Take(5000)) _homeDirs.Add(d.FullName); _home = home; }
         catch (Exception error) when (Storage.IsFileError(error) || error is ArgumentException) { }
     }
 

@@ -7,8 +7,8 @@ internal sealed record GitPushCommit(string Hash, string Subject, string Author)
 internal sealed record GitPushInfo(
     string Branch,                  // The branch checked out (HEAD's name).
     string Remote,                  // The remote the push goes to.
-    string RemoteUrl,               // Its fetch URL.
-    string Upstream,                // The remote branch it tracks; empty when none is set.
+    string RemoteUrl,               // Its push URL.
+    string Upstream,                // The remote branch it tracks; null when none is set.
     bool NewBranch,                 // True when that remote branch doesn't exist yet.
     IReadOnlyList<GitPushCommit> Commits, // Local commits not on it.
     bool HasPrePushHook);

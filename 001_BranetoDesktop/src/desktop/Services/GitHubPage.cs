@@ -88,13 +88,13 @@ internal static class GitHubIssueSearch
     /// <summary>The app page of GitHub `json` — its count, shaped, and the page number and page count the UI keeps.</summary>
     internal static JsonObject Parse(string json, int page)
     {
-        if (JsonNode.Parse(json) is not JsonObject text)
+        if (JsonNode.Parse(json) is not JsonObject body)
         {
             throw new JsonException("GitHub returned no issues.");
         }
 
-        var total = text[TotalCount].AsInt() ?? throw new JsonException("GitHub returned no issue count.");
-        var items = text[Items] as JsonArray ?? throw new JsonException("GitHub returned no issues.");
+        var total = body[TotalCount].AsInt() ?? throw new JsonException("GitHub returned no issue count.");
+        var items = body[Items] as JsonArray ?? throw new JsonException("GitHub returned no issues.");
         return new JsonObject
         {
             [Total] = total,

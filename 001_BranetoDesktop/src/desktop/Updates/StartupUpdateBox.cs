@@ -100,14 +100,14 @@ internal sealed class StartupUpdateGate
 
       using var budget = new CancellationTokenSource(CheckBudget);
 
-      var outcome2 = await _parts.Fetch(budget.Token).ConfigureAwait(false);
+      var manifest = await _parts.Fetch(budget.Token).ConfigureAwait(false);
 
-      if (outcome2 is null || !UpdateJournal.MayTry(settled, outcome2.Version, _parts.Running, _parts.Now()))
+      if (manifest is null || !UpdateJournal.MayTry(settled, manifest.Version, _parts.Running, _parts.Now()))
       {
         return false;
       }
 
-      var update = _parts.Package(outcome2);
+      var update = _parts.Package(manifest);
 
       if (update is null)
       {
@@ -117,14 +117,14 @@ internal sealed class StartupUpdateGate
       // The name, and that it's being tried, are recorded before the download and before Setup
       // starts: what the journal doesn't hold can't be known afterwards (updates.md 15). Failing
       // to be written is no reason to run anything, so that opens the window too.
-      settled = UpdateJournal.Start(settled, outcome2.Version, _parts.Running);
+      settled = UpdateJournal.Start(settled, manifest.Version, _parts.Running);
 
       if (!UpdateJournal.Write(_folder, settled))
       {
         return false;
       }
 
-      return await InstallAsync(settled, outcome2.Version, update).ConfigureAwait(false);
+      return await InstallAsync(settled, manifest.Version, update).ConfigureAwait(false);
     }
   }
 

@@ -47,12 +47,12 @@ internal sealed partial class RemotePcsHandler : IMessageHandler, IStartable, ID
     private readonly CancellationTokenSource _stop = new();
     private int _disposed;
 
-    public RemotePcsHandler(PageChannel page, RemotePcStore store, Phone.PhoneStore phones, RemotePcFiles ask)
+    public RemotePcsHandler(PageChannel page, RemotePcStore store, Phone.PhoneStore phones, RemotePcFiles files)
     {
         _page = page;
         _store = store;
         _phones = phones;
-        _files = ask;
+        _files = files;
     }
 
     public void Register(MessageRouter router)

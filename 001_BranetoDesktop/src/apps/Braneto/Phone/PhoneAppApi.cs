@@ -108,7 +108,7 @@ internal sealed class PhoneAppApi(PhoneStore store, string pushKey, Func<string,
     {
         var code = Field(request.Body, Fields.Code);
         var name = Field(request.Body, Fields.Name);
-        var agent = request.Headers.GetValueOrDefault("User-Agent");
+        var userAgent = request.Headers.GetValueOrDefault("User-Agent");
 
         // A Braneto computer can show this one’s workspaces, but it can never attach to one itself.
         if (Field(request.Body, Fields.Computer) is { } computer && attachedTo?.Invoke(computer) is { } holder)
@@ -118,7 +118,7 @@ internal sealed class PhoneAppApi(PhoneStore store, string pushKey, Func<string,
                                                    $"To attach the other way, forget this computer on {holder} first (Remote › Braneto computers)." }).ToJsonString()));
         }
 
-        var token = store.Pair(code, agent, name);
+        var token = store.Pair(code, userAgent, name);
         return token is null ? null : Json(new JsonObject { [Fields.Paired] = true, [Fields.Name] = Environment.MachineName },
             $"Set-Cookie: {TokenCookie}={token}; Max-Age={TokenDays * SecondsPerDay}; Path=/; Secure; HttpOnly; SameSite=Strict\r\n");
     }

@@ -11,8 +11,8 @@ namespace Braneto.Desktop.Phone;
 // listing of one folder, and making a folder.
 internal sealed class PcFilesApi
 {
-    private readonly FilesHandler bmu;
-    private readonly ISettingsStore bmv;
+    private readonly FilesHandler _files;
+    private readonly ISettingsStore _settings;
 
     private const long MaxUpload = 68719476736L;
     private const int Chunk = 81920;
@@ -23,8 +23,8 @@ internal sealed class PcFilesApi
 
     public PcFilesApi(FilesHandler files, ISettingsStore settings)
     {
-        bmu = files;
-        bmv = settings;
+        _files = files;
+        _settings = settings;
     }
 
     public static bool Handles(string path) => path is "/api/files/tree" or "/api/files/list" or "/api/files/mkdir";
@@ -32,7 +32,7 @@ internal sealed class PcFilesApi
     public PhoneReply Answer(PhoneRequest request)
     {
         // The same gate as every other write from the phone.
-        if (!bmv.Current.Phone.AllowTyping)
+        if (!_settings.Current.Phone.AllowTyping)
         {
             return Error(Refused);
         }
@@ -46,12 +46,12 @@ internal sealed class PcFilesApi
         var path = JsonRead.AsText(body["path"]);
         return request.Path switch
         {
-            "/api/files/tree" => Json(bmu.TreeJson(pane, null,
+            "/api/files/tree" => Json(_files.TreeJson(pane, null,
                 body["paths"] is System.Text.Json.Nodes.JsonArray paths
                     ? paths.Select(p => JsonRead.AsText(p) ?? "").ToList() : new List<string>(),
                 JsonRead.AsBool(body["files"]) ?? false)),
-            "/api/files/list" => Json(bmu.ListingJson(pane, null, path)),
-            "/api/files/mkdir" => bmu.MakeFolder(pane, path ?? "") is { } mkError ? Error(mkError) : Json("{}"),
+            "/api/files/list" => Json(_files.ListingJson(pane, null, path)),
+            "/api/files/mkdir" => _files.MakeFolder(pane, path ?? "") is { } mkError ? Error(mkError) : Json("{}"),
             _ => new PhoneReply(HttpStatusCode.NotFound, "text/plain", System.Array.Empty<byte>(), ""),
         };
     }
@@ -60,7 +60,7 @@ internal sealed class PcFilesApi
     // read, then received into a temporary folder, unpacked there and copied to its place.
     public async Task<PhoneReply> UploadAsync(PhoneRequest request, Stream stream, CancellationToken cancel)
     {
-        if (!bmv.Current.Phone.AllowTyping)
+        if (!_settings.Current.Phone.AllowTyping)
         {
             return Error(Refused);
         }
@@ -104,7 +104,7 @@ internal sealed class PcFilesApi
     {
         var size = ItemUnzip.Size(zip);
         using var unpackRoom = size > MaxUpload ? null : DiskBudget.Shared.TryReserve(temp, size);
-        var local = bmu.IsLocal(to.Pane);
+        var local = _files.IsLocal(to.Pane);
         using var copyRoom = local && unpackRoom != null ? DiskBudget.Shared.TryReserve(to.To, size) : null;
         if (unpackRoom == null || local && copyRoom == null)
         {
@@ -119,7 +119,7 @@ internal sealed class PcFilesApi
         {
             return Error("The copy came without the item.");
         }
-        var problem = await Task.Run(() => bmu.CopyHere(item, to.Pane, to.To, to.Item), cancel).ConfigureAwait(false);
+        var problem = await Task.Run(() => _files.CopyHere(item, to.Pane, to.To, to.Item), cancel).ConfigureAwait(false);
         return problem is null ? Json("{}") : Error(problem);
     }
 

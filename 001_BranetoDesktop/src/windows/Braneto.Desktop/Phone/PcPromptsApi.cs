@@ -10,24 +10,24 @@ namespace Braneto.Desktop.Phone;
 // Prompt history over the phone, against the PC's own.
 internal sealed class PcPromptsApi
 {
-    private readonly PromptsHandler bmw;
-    private readonly PageApi bmx;
-    private readonly ISettingsStore bmy;
+    private readonly PromptsHandler _prompts;
+    private readonly PageApi _api;
+    private readonly ISettingsStore _settings;
 
     private const string Refused = "Prompt history is off on that computer: Settings › Remote › Prompt history.";
     private const string Gone = "That terminal is gone.";
 
     public PcPromptsApi(PromptsHandler prompts, PageApi api, ISettingsStore settings)
     {
-        bmw = prompts;
-        bmx = api;
-        bmy = settings;
+        _prompts = prompts;
+        _api = api;
+        _settings = settings;
     }
 
     // The sessions come from the PC rather than being trusted off the wire.
     public async Task<PhoneReply> AnswerAsync(PhoneRequest request)
     {
-        if (!bmy.Current.Phone.SharePrompts)
+        if (!_settings.Current.Phone.SharePrompts)
         {
             return PcFilesApi.Error(Refused);
         }
@@ -48,7 +48,7 @@ internal sealed class PcPromptsApi
         JsonNode found;
         try
         {
-            found = await bmx.AskPageAsync("pc:sessions", new JsonObject
+            found = await _api.AskPageAsync("pc:sessions", new JsonObject
             {
                 ["args"] = new JsonObject { ["pane"] = pane },
             }).ConfigureAwait(false);
@@ -63,7 +63,7 @@ internal sealed class PcPromptsApi
         }
 
         var sessions = (found["sessions"] as JsonArray)?.Select(s => JsonRead.AsText(s)).OfType<string>().ToList() ?? new List<string>();
-        var prompts = new JsonArray(bmw.Prompts(pane, sessions).Select(p => (JsonNode)new JsonObject
+        var prompts = new JsonArray(_prompts.Prompts(pane, sessions).Select(p => (JsonNode)new JsonObject
         {
             ["text"] = p.Text,
             ["at"] = p.At,

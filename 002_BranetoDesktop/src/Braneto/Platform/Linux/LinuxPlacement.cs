@@ -92,14 +92,14 @@ sealed class LinuxPlacement
         var frame = maximized || window.Minimized
             ? _latest is { } latest && HasSettled(latest) ? latest.Frame : _normal
             : new Rectangle(window.Location, window.Size);
-        if (frame is not {} size)
+        if (frame is not {} saved)
         {
             return;
         }
 
-        var corner = GtkWindow.PlacesWindows || _saved is null ? size.Location : new Point((int) _saved.X, (int) _saved.Y);
+        var corner = GtkWindow.PlacesWindows || _saved is null ? saved.Location : new Point((int) _saved.X, (int) _saved.Y);
         SavedPlacement.Write(
-            new SavedPlacement.Saved(corner.X, corner.Y, size.Width, size.Height, maximized));
+            new SavedPlacement.Saved(corner.X, corner.Y, saved.Width, saved.Height, maximized));
     }
 
     /// <summary>A seen frame counts once the settle time has passed since it was seen.</summary>

@@ -288,8 +288,8 @@ internal static class MacWindows
         }
 
         var main = MacObjC.SendRect(Main, "frame");
-        var screens = MacObjC.Send(MacObjC.Send(MacObjC.Class("NSScreen"), "screens"), "objectAtIndex:", 0);
-        var screenHeight = MacObjC.SendRect(screens, "frame").Height;
+        var primaryScreen = MacObjC.Send(MacObjC.Send(MacObjC.Class("NSScreen"), "screens"), "objectAtIndex:", 0);
+        var screenHeight = MacObjC.SendRect(primaryScreen, "frame").Height;
 
         var width = Feature("width", main.Width);
         var height = Feature("height", main.Height);
@@ -428,8 +428,8 @@ internal static class MacWindows
         }
 
         var frame = MacObjC.SendRect(opened.Window, "frame");
-        var screens = MacObjC.Send(MacObjC.Send(MacObjC.Class("NSScreen"), "screens"), "objectAtIndex:", 0);
-        var screenTop = MacObjC.SendRect(screens, "frame").Height;
+        var primaryScreen = MacObjC.Send(MacObjC.Send(MacObjC.Class("NSScreen"), "screens"), "objectAtIndex:", 0);
+        var screenTop = MacObjC.SendRect(primaryScreen, "frame").Height;
         Placed?.Invoke(name, frame.X, screenTop - frame.Y - frame.Height, frame.Width, frame.Height);
     }
 

@@ -20,8 +20,8 @@ internal static class Program
     {
         CrashLog.Install("crash.log");
         var folder = OpenFolder.Argument(args);
-        using var claim = OpenFolder.ClaimInstance(out var existingInstance);
-        if (!existingInstance && OpenFolder.TryForward(folder, HandOverTimeout))
+        using var claim = OpenFolder.ClaimInstance(out var first);
+        if (!first && OpenFolder.TryForward(folder, HandOverTimeout))
             return 0;
         PipeFiles.ClearDead();
         var window = new LinuxWindow();
