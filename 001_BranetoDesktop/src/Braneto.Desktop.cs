@@ -354,8 +354,8 @@ internal sealed class AgentHooks : IDisposable
     {
         var dirs = (message["dirs"] as JsonArray ?? [])
             .Select(d => d is JsonValue v && v.TryGetValue(out string? path)
-                && path.Length is > 0 and <= 1000 ? path : null)
-            .OfType<string>().Take(10).ToList();
+                && path.Length is > 0 and <= Shared.HookMessage.MaxPath ? path : null)
+            .OfType<string>().Take(Shared.HookMessage.MaxFolders).ToList();
         return dirs.Count > 0 ? dirs : null;
     }
 

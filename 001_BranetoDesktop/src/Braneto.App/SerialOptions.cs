@@ -67,7 +67,7 @@ internal static class SerialPorts
         {
             Handshake = s.Flow switch { "rts/cts" => Handshake.RequestToSend, "xon/xoff" => Handshake.XOnXOff, _ => Handshake.None },
             DtrEnable = true,
-            ReadTimeout = -1,
+            ReadTimeout = SerialPort.InfiniteTimeout,
         };
         port.Open();
         return port;

@@ -28,7 +28,7 @@ internal sealed record CommandSettings
         return (actions ?? Desktop.Actions.Defaults)
             .Where(a => !string.IsNullOrWhiteSpace(a.Id) && !string.IsNullOrWhiteSpace(a.Name)
                 && !string.IsNullOrWhiteSpace(a.Target) && ids.Add(a.Id))
-            .Take(MaxTriggers)
+            .Take(Desktop.Actions.MaxActions)
             .Select(a => a with
             {
                 Name = a.Name.Trim(),

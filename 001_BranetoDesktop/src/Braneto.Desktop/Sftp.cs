@@ -150,8 +150,7 @@ internal sealed partial class Sftp(IProcessRunner runner)
     /// <summary>The final component of a remote path, which a server writes with single slashes whatever the local OS.</summary>
     public static string NameOf(string path)
     {
-        var parts = path.TrimEnd('/').Split('/');
-        return parts[^1];
+        return path.TrimEnd('/').Split('/')[^1];
     }
 
     public static string Join(string directory, string name) => directory.EndsWith('/') ? directory + name : directory + "/" + name;

@@ -191,7 +191,7 @@ internal static partial class WorkspaceLayout
         _ => new JsonObject
         {
             [Keys.Split] = Splits.Row,
-            [Keys.Ratio] = Math.Round(1.0 / panes.Count, RatioDigits),
+            [Keys.Ratio] = Math.Round(Whole / panes.Count, RatioDigits),
             [Keys.Panes] = new JsonArray(panes[0], Row(panes.Slice(1, panes.Count - 1))),
         },
     };

@@ -101,7 +101,6 @@ internal static partial class GitSearch
         const int name = (int)TagField.Name, peeled = (int)TagField.Peeled, date = (int)TagField.Date,
             subject = (int)TagField.Subject;
         const int fields = subject + 1;
-        const int hash = ShortHash;
         var refs = GitView.Text(git, root, ["for-each-ref", TagFormat, "--sort=-creatordate", "refs/tags"])
             .Split('\n', StringSplitOptions.RemoveEmptyEntries);
         return refs.Select(l => l.TrimEnd('\r').Split(sep)).
@@ -109,7 +108,7 @@ internal static partial class GitSearch
             .Take(MaxRefs).Select(f =>
             {
                 var target = f[peeled].Length > 0 ? f[peeled] : f[(int)TagField.Object];
-                return new GitTagInfo(f[(int)TagField.Ref], f[name], target, target[..Math.Min(hash, target.Length)],
+                return new GitTagInfo(f[(int)TagField.Ref], f[name], target, target[..Math.Min(ShortHash, target.Length)],
                     f[date], f[subject]);
             }).ToList();
     }
@@ -142,8 +141,6 @@ internal static partial class GitSearch
     /// Status 1 is grep's "no line matched", not a failure.</summary>
     static List<GitFileHit> Grep(string root, string text, Dictionary<string, GitFileHit> files, GitRunner git)
     {
-        const int noMatch = NoMatch;
-        const int fields = GrepFields;
         var args = new List<string> {
             "grep", "--line-number", "-I", "--ignore-case", FixedStrings, "-z", "--untracked",
             "-e", text, "--"
@@ -168,12 +165,12 @@ internal static partial class GitSearch
         {
             raw = GitView.Text(git, root, [.. args]);
         }
-        catch (GitFailedException e) when (e.ExitCode == noMatch)
+        catch (GitFailedException e) when (e.ExitCode == NoMatch)
         {
             return [];
         }
-        return raw.Split('\n').Select(l => l.Split('\0', fields))
-            .Where(p => p.Length == fields && files.ContainsKey(p[0]))
+        return raw.Split('\n').Select(l => l.Split('\0', GrepFields))
+            .Where(p => p.Length == GrepFields && files.ContainsKey(p[0]))
             .GroupBy(p => p[0]).SelectMany(g => g.Take(LinesPerFile)).Select(
                 p => files[p[0]] with { Line = int.TryParse(p[1], out var n) ? n : 0, Text = Clip(p[2]) })
             .ToList();
@@ -258,7 +255,6 @@ internal static partial class GitSearch
     /// text, tagged with the file they changed, at most a few per commit.</summary>
     static List<GitCodeLine> CodeLines(string patch, string text)
     {
-        const string nullFile = NoFile;
         var lines = new List<GitCodeLine>();
         var file = "";
         var inHeader = false;
@@ -279,7 +275,7 @@ internal static partial class GitSearch
             {
                 if (row.StartsWith(NewFile, StringComparison.Ordinal) || row.StartsWith(OldFile, StringComparison.Ordinal))
                 {
-                    if (row[OldFile.Length..] != nullFile)
+                    if (row[OldFile.Length..] != NoFile)
                     {
                         file = row[OldFile.Length..];
                     }

@@ -330,12 +330,12 @@ internal sealed class HostClient : IDisposable
             {
                 pipe.Connect(attempt == 0 ? FirstConnectMs : StartingConnectMs);
                 var client = new HostClient(pipe);
-                lock (client._writeGate) HostProtocol.Write(pipe, new HostRequest.Hello(1));
+                lock (client._writeGate) HostProtocol.Write(pipe, new HostRequest.Hello(HostProtocol.Version));
                 // A host that takes longer than this to answer isn't the host (or is wedged): the caller's own shell is the right answer, not an error.
                 HostEvent.Hello? hello;
                 try { hello = client._hello.Task.Wait(HelloWait) ? client._hello.Task.Result : null; }
                 catch (AggregateException) { client.Dispose(); Thread.Sleep(RetryDelay); continue; }
-                if (hello?.V != 1) { client.Dispose(); return null; }
+                if (hello?.V != HostProtocol.Version) { client.Dispose(); return null; }
                 client.Running = hello.Sessions.ToDictionary(s => s.Id, s => (s.Pid, s.Alive));
                 // How long connecting took: when a session start is slow, this shows whether the wait was the host or the shell behind it.
                 StartupLog.Mark("host connected (try " + (attempt + 1) + ")");
@@ -373,7 +373,7 @@ internal sealed class HostClient : IDisposable
         var client = new HostClient(pipe);
         try
         {
-            lock (client._writeGate) HostProtocol.Write(pipe, new HostRequest.Hello(1));
+            lock (client._writeGate) HostProtocol.Write(pipe, new HostRequest.Hello(HostProtocol.Version));
             var running = !client._hello.Task.Wait(HelloWait) || client._hello.Task.Result.Sessions.Any(s => s.Alive);
             if (stopIfIdle && !running) client.Shutdown();
             return running;

@@ -273,7 +273,7 @@ internal static class Cli
             ["query"] = string.Join(' ', words),
             ["failed"] = args.Contains(Options.Failed) ? true : null,
             ["in"] = Option(args, Options.In),
-            ["limit"] = int.TryParse(Option(args, Options.Limit), out int limit) ? limit : 30
+            ["limit"] = int.TryParse(Option(args, Options.Limit), out int limit) ? limit : ApiDefaults.HistoryLimit
         };
         JsonArray entries = Api.Call("history", query)?.AsArray() ?? [];
         foreach (JsonNode? entry in entries)

@@ -77,8 +77,7 @@ internal sealed class LayoutHandler(PageChannel page, IFileDialogs dialogs) : IM
         IReadOnlyList<string> warnings;
         try
         {
-            (normalized, var parsed) = WorkspaceLayout.Parse(File.ReadAllText(path), Path.GetDirectoryName(path));
-            warnings = parsed;
+            (normalized, warnings) = WorkspaceLayout.Parse(File.ReadAllText(path), Path.GetDirectoryName(path));
         }
         catch (Exception ex) when (IsFileError(ex))
         {

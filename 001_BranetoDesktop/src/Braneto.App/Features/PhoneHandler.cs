@@ -311,9 +311,8 @@ internal sealed partial class PhoneHandler : IMessageHandler, IStartable, IDispo
             if (_server is null) { return; }
 
             var alert = AlertFor(m, settingsNow.HideDetails);
-            var wanted = ShouldAlert(settingsNow.Alerts, m.InFront,
-                UserIdle.Since());
-            if (wanted)
+            if (ShouldAlert(settingsNow.Alerts, m.InFront,
+                UserIdle.Since()))
             {
                 await AlertAsync(null, alert).ConfigureAwait(false);
             }

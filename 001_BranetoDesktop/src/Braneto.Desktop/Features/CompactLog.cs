@@ -18,7 +18,7 @@ internal sealed class CompactLog
         {
             _order.AddLast(line.Key);
 
-            if (_order.Count > 2000 && _order.First is { Value: { } oldest } head)
+            if (_order.Count > CompactLimits.MaxLines && _order.First is { Value: { } oldest } head)
             {
                 _lines.Remove(oldest);
                 _order.RemoveFirst();

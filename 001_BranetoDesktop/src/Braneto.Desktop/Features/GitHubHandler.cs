@@ -45,7 +45,7 @@ internal sealed partial class GitHubHandler(PageChannel page, IGitHub github) : 
         _ = Task.Run(() =>
         {
             try { page.Post(new GitHubReply(requestId, Message: null, Result: work())); }
-            catch (Exception error) when (error is Exception and not (StackOverflowException or OutOfMemoryException))
+            catch (Exception error) when (error is not (StackOverflowException or OutOfMemoryException))
             {
                 page.Post(new GitHubReply(requestId, Error(error)));
             }

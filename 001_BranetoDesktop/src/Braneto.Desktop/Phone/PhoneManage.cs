@@ -141,7 +141,7 @@ namespace Braneto.Desktop.Phone
         private static bool IsUsable(IPAddress address) =>
             address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork &&
             !IPAddress.IsLoopback(address) &&
-            !(address.GetAddressBytes() is [169, 254, ..]); // link-local, self-assigned
+            !(address.GetAddressBytes() is [PrivateRanges.LinkLocal, PrivateRanges.LinkLocalSecond, ..]); // link-local, self-assigned
 
         public static bool IsPrivate(IPAddress address)
         {

@@ -98,8 +98,7 @@ internal sealed partial class EarlierOutput
     {
         var lines = Lines(id);
         if (lines.Count <= count) return lines;
-        var take = lines.Skip(lines.Count - count).ToList();
-        return take;
+        return lines.Skip(lines.Count - count).ToList();
     }
 
     private List<string> LinesLocked(string id)

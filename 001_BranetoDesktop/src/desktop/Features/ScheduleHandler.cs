@@ -41,7 +41,7 @@ internal sealed partial class ScheduleHandler(
         router.On<ScheduleKeep>(message => Guarded(() => _reports.Save(message.RunId, message.Output)));
         router.On<ScheduleSaveFile>(SaveFile);
 
-        router.On<ScheduleReportRead>(message => _page.Post(new ScheduleReport(message.RequestId, _reports.Read(message.RunId), 160)));
+        router.On<ScheduleReportRead>(message => _page.Post(new ScheduleReport(message.RequestId, _reports.Read(message.RunId), ScheduleRunner.Columns)));
 
         router.On<ScheduleForget>(message =>
         {
@@ -128,7 +128,7 @@ internal sealed partial class ScheduleHandler(
         if (profile.Source == "ssh")
         {
             // The remote host names its own folder: the options carry no local start directory.
-            var ssh = new PtyOptions(OneShot.CommandLine(profile, command, m.Cwd), 160, 50, null, asking);
+            var ssh = new PtyOptions(OneShot.CommandLine(profile, command, m.Cwd), ScheduleRunner.Columns, ScheduleRunner.Rows, null, asking);
             return new ScheduleJob(m.RunId, ssh, limit);
         }
 
@@ -146,7 +146,7 @@ internal sealed partial class ScheduleHandler(
             CommandLine = WslFolders.StartingIn(profile.CommandLine, wsl),
         };
 
-        return new ScheduleJob(m.RunId, new PtyOptions(OneShot.CommandLine(launched, command, null), 160, 50, folder, asking), limit);
+        return new ScheduleJob(m.RunId, new PtyOptions(OneShot.CommandLine(launched, command, null), ScheduleRunner.Columns, ScheduleRunner.Rows, folder, asking), limit);
     }
 
     // A run that asks reaches the local assistant's pipe, and its tool timeout is the task's whole limit. Only a local shell can

@@ -57,11 +57,10 @@ internal static class ProgramLauncher
                 $"{Path.GetFileName(found)} runs through cmd, which can’t be given text with quotes, % or ! safely.");
 
         // /s /c with the whole line in quotes: cmd strips the outer pair and runs the rest as written.
-        const int joinWith = ' ';
 
         List<string> words = [Quote(found)];
         words.AddRange(arguments.Select(Quote));
-        string command = string.Join((char) joinWith, words);
+        string command = string.Join(' ', words);
 
         return new ProcessStartInfo(Cmd, $"/d /v:off /s /c \"{command}\"") { UseShellExecute = false, CreateNoWindow = true };
     }

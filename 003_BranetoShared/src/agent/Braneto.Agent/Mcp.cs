@@ -40,7 +40,7 @@ internal static class Mcp
             try { message = JsonNode.Parse(line) as JsonObject; }
             catch (System.Text.Json.JsonException)
             {
-                Write(output, Error(null, -32700, "Parse error"));
+                Write(output, Error(null, Rpc.ParseError, "Parse error"));
                 continue;
             }
             if (message == null) continue;
@@ -82,7 +82,7 @@ internal static class Mcp
             Methods.ToolsList => Result(id, new JsonObject { [Keys.Tools] = new JsonArray((run == null ? Tools() : [AskTool()]).ToArray()) }),
             Methods.ToolsCall when run != null => Ask(id, request["params"] as JsonObject, call, run),
             Methods.ToolsCall => CallTool(id, request["params"] as JsonObject, call),
-            _ => Error(id, -32601, "Method not found: " + method),
+            _ => Error(id, Rpc.MethodNotFound, "Method not found: " + method),
         };
     }
 
@@ -222,7 +222,7 @@ internal static class Mcp
     {
         // With a run, ask_permission is the only tool answered.
         var name = parameters?["name"]?.ToString() ?? "";
-        if (name != ToolNames.AskPermission) return Error(id, -32602, "Unknown tool: " + name);
+        if (name != ToolNames.AskPermission) return Error(id, Rpc.InvalidParams, "Unknown tool: " + name);
 
         var arguments = parameters?["arguments"] as JsonObject;
         // The app replies once the user decides.
@@ -265,7 +265,7 @@ internal static class Mcp
     static JsonObject CallTool(JsonNode id, JsonObject? parameters, Func<string, JsonObject, JsonNode> call)
     {
         var name = parameters?["name"]?.ToString() ?? "";
-        if (!ToolMethods.TryGetValue(name, out var method)) return Error(id, -32602, "Unknown tool: " + name);
+        if (!ToolMethods.TryGetValue(name, out var method)) return Error(id, Rpc.InvalidParams, "Unknown tool: " + name);
 
         try
         {

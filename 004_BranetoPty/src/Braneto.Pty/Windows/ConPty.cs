@@ -160,7 +160,7 @@ public sealed class ConPty : IPty
         int exitCode;
         try
         {
-            exitCode = Native.GetExitCodeProcess(_process, out var code) ? code : -1;
+            exitCode = Native.GetExitCodeProcess(_process, out var code) ? code : HostEvent.UnknownExitCode;
         }
         catch (ObjectDisposedException)
         {

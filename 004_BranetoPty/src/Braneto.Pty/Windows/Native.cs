@@ -12,7 +12,7 @@ internal static class Native
     internal const uint CREATE_UNICODE_ENVIRONMENT = 0x00000400;
     internal const uint CREATE_DEFAULT_ERROR_MODE = 0x04000000;
     internal const int STARTF_USESTDHANDLES = 0x00000100;
-    internal static readonly nint PROC_THREAD_ATTRIBUTE_PSEUDOCONSOLE = (nint) 0x00020016;
+    internal static readonly nint PROC_THREAD_ATTRIBUTE_PSEUDOCONSOLE = 0x00020016;
 
     private static readonly string BundledConpty = Path.Combine(AppContext.BaseDirectory, "conpty", "conpty.dll");
 

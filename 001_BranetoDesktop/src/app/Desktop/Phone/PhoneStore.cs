@@ -177,7 +177,7 @@ internal sealed class PhoneStore
             d.Devices[i] = d.Devices[i] with { Push = target };
             Save(d);
         }
-        var sink = Changed; if (sink is not null) sink();
+        Changed?.Invoke();
     }
 
     /// <summary>Every device that can still be woken, for the hub fanning out one event to them all.</summary>

@@ -108,7 +108,7 @@ internal static class TranscriptSteps
             var type = block.ValueKind == JsonValueKind.Object ? Str(block, Fields.Type) : null;
 
             if (type == TextBlock
-                && Str(block, TextBlock) is { } text
+                && Str(block, Fields.Text) is { } text
                 && text.Trim() is { Length: > 0 } reply)
             {
                 steps.Add((new AgentStep("reply", Cut(reply, MaxReply), at), $"{key}#{index}", null));

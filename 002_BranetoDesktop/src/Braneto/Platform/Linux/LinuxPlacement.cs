@@ -46,8 +46,7 @@ sealed class LinuxPlacement
             window.SetSize(fallback.Size);
         }
 
-        var restored = _normal ?? new Rectangle(window.Location, window.Size);
-        _normal = restored;
+        _normal ??= new Rectangle(window.Location, window.Size);
         if (_saved is {Maximized: true})
         {
             window.SetMaximized(true);

@@ -25,7 +25,7 @@ internal static class MacWindows
     private const nuint FillParent = 18;
 
     /// <summary>NSFloatingWindowLevel.</summary>
-    private const nint FloatingLevel = (nint)3;
+    private const nint FloatingLevel = 3;
 
     /// <summary>NSNormalWindowLevel.</summary>
     private const nint NormalLevel = 0;

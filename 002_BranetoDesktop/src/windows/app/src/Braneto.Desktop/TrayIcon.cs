@@ -204,7 +204,7 @@ internal sealed class TrayIcon : IDisposable
         public int uCallbackMessage;
         public IntPtr hIcon;
 
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = MaxTip)]
         public string szTip;
 
         public uint dwState;
