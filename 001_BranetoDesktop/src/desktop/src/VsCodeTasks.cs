@@ -21,7 +21,7 @@ internal sealed record TaskSource(
 }
 
 /// <summary>
-/// Reads a folder's VS Code tasks — tasks.json — into runnable tasks (#264): a task's shell line
+/// Reads a folder's VS Code tasks — tasks.json — into runnable tasks: a task's shell line
 /// with its variables resolved, its cwd, env, group and dependsOn, plus the inputs its lines prompt for.
 /// A task of a type the reader doesn't run, or with neither a command nor a dependsOn, is skipped.
 /// </summary>
@@ -151,7 +151,7 @@ internal static partial class VsCodeTasks
         var name = m.Groups[1].Value;
         if (name.StartsWith(EnvPrefix, StringComparison.Ordinal)) return Environment.GetEnvironmentVariable(name[EnvPrefix.Length..]) ?? "";
         if (name.StartsWith(InputPrefix, StringComparison.Ordinal)) return "{{" + name[InputPrefix.Length..] + "}}";
-        // workspaceFolder:name (#324) resolves by the source's folders list; a name with no root behind it is left as it stood.
+        // workspaceFolder:name resolves by the source's folders list; a name with no root behind it is left as it stood.
         if (name.StartsWith(FolderPrefix, StringComparison.Ordinal)) return source.Folders.GetValueOrDefault(name[FolderPrefix.Length..]) ?? m.Value;
         return name switch
         {

@@ -10,23 +10,23 @@ internal static partial class FromPage {
         public static new string Type => "clip:copied"; }
 #endif
 
-    /// <summary>0.1.6 F-5.1: snapshot request; Web UI re-renders immediately.</summary>
+    /// <summary>Snapshot request; Web UI re-renders immediately.</summary>
     internal sealed record ClipList : IPageMessage {
         public static new string Type => "clip:list"; }
 
-    /// <summary>0.1.6 F-5.2: toggle sticky flag.</summary>
+    /// <summary>Toggle sticky flag.</summary>
     internal sealed record ClipPin(string Id = "", bool Pinned = true) : IPageMessage {
         public static new string Type => "clip:pin"; }
 
-    /// <summary>0.1.6 F-5.2: remove a single entry from the store.</summary>
+    /// <summary>Remove a single entry from the store.</summary>
     internal sealed record ClipForget(string Id = "") : IPageMessage {
         public static new string Type => "clip:forget"; }
 
-    /// <summary>0.1.6 F-5.2: drop every unpinned entry.</summary>
+    /// <summary>Drop every unpinned entry.</summary>
     internal sealed record ClipClear : IPageMessage {
         public static new string Type => "clip:clear"; }
 
-    /// <summary>0.1.6 F-5.2: open the file/folder referenced by file entry <c>Id</c> through the default app.</summary>
+    /// <summary>Open the file/folder referenced by file entry <c>Id</c> through the default app.</summary>
     internal sealed record ClipOpen(string Id = "") : IPageMessage {
         public static new string Type => "clip:open"; }
 
