@@ -1,5 +1,5 @@
 // A STAND-IN for GitHub's `gh`, not the real program, for machines that can't reach GitHub. It answers
-// the subcommands and flags Braneto calls (desktop/GitHub.cs, TodoIssues.cs) over a local store of issues,
+// the subcommands and flags Braneto calls (Braneto.Desktop/GitHub.cs, TodoIssues.cs) over a local store of issues,
 // pull requests and runs, so what the app creates or closes is what it lists next. The store is gh.json in
 // the folder BRANETO_GH_STORE names (the temp folder's braneto-gh without it). A repository (GH_REPO, else
 // the folder's GitHub origin) first seen starts with no labels, issues, pull requests or runs; the store can be
