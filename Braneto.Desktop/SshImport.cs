@@ -81,7 +81,7 @@ internal static partial class SshImport
     /// A port that is not one, or is the default, is no port at all: writing
     /// 22 down would restate the default without saying anything.
     /// </summary>
-    private static int? PortOf(int? port) => port is > 0 and <= 65535 and not 22 ? port : null;
+    private static int? PortOf(int? port) => port is > 0 and <= SshConnections.MaxPort and not SshConnections.DefaultPort ? port : null;
 
     /// <summary>
     /// PuTTY keeps its sessions in the registry under URL-escaped names —

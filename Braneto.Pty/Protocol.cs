@@ -74,9 +74,9 @@ public static class HostProtocol
 
     private static void WriteFrame(Stream stream, byte[] body)
     {
-        var frame = new byte[4 + body.Length];
+        var frame = new byte[HeaderSize + body.Length];
         BinaryPrimitives.WriteInt32LittleEndian(frame, body.Length);
-        body.CopyTo(frame, 4);
+        body.CopyTo(frame, HeaderSize);
         stream.Write(frame);
         stream.Flush();
     }
@@ -112,7 +112,7 @@ public static class HostProtocol
     // length is treated the same way rather than allocating for it.
     private static byte[]? ReadFrame(Stream stream)
     {
-        var header = new byte[4];
+        var header = new byte[HeaderSize];
         if (!ReadExactly(stream, header)) return null;
         var length = BinaryPrimitives.ReadInt32LittleEndian(header);
         if (length < 0 || length > MaxFrame) return null;

@@ -146,7 +146,7 @@ internal sealed class CompactCodex : ICompactReader
                     ? array.Select(q => q.AsText()).OfType<string>().ToList()
                     : null;
                 var search = queries is { Count: > 0 } ? string.Join("; ", queries) : item[Fields.Query].AsText() ?? "";
-                log.Put(new CompactLine(id, "tool", CompactText.Cut(search, 300), "Web", "searched",
+                log.Put(new CompactLine(id, "tool", CompactText.Cut(search, CompactText.MaxSubject), "Web", "searched",
                     false, true, null, null, null, null)); break;
         }
     }
@@ -166,7 +166,7 @@ internal sealed class CompactCodex : ICompactReader
     private CompactLine CommandLine(JsonObject item, string id)
     {
         var parsed = (item[Fields.ParsedCmd] as JsonArray)?.OfType<JsonObject>().FirstOrDefault();
-        var command = CompactText.FirstLine(parsed?[Fields.Cmd].AsText(), 300);
+        var command = CompactText.FirstLine(parsed?[Fields.Cmd].AsText(), CompactText.MaxSubject);
         var output = item[Fields.Output].AsText();
         var exit = item[Fields.ExitCode].AsLong();
         var path = CompactText.Relative(parsed?[Fields.Path].AsText(), _cwd);

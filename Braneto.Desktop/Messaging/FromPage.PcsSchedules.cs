@@ -48,7 +48,7 @@ internal static partial class FromPage
     {
         public static string Type => "schedule:keep";
     }
-#if LEFT_OUT // a copy: FromPage.ScheduleSaveFile is built from FromPage.Assistant.cs
+#if LEFT_OUT // a copy: FromPage.ScheduleSaveFile is built from FromPage.Schedules.cs
     internal sealed partial record ScheduleSaveFile(string RunId = "", string Path = "", string Text = "") : IPageMessage;
 #endif
 }
