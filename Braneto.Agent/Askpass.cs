@@ -52,7 +52,7 @@ internal static class Askpass
                 if (!GetConsoleMode(handle, out uint mode)) return false;
                 return SetConsoleMode(handle, on ? mode | EnableEchoInput : mode & ~EnableEchoInput);
             }
-            using var stty = Process.Start(new ProcessStartInfo("/bin/sh", ["-c", on ? "stty echo < /dev/tty" : "stty -echo < /dev/tty"])
+            using var stty = Process.Start(new ProcessStartInfo("/bin/sh", ["-c", $"stty {(on ? "echo" : "-echo")} < {UnixTerminal}"])
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,

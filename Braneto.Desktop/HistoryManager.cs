@@ -215,9 +215,9 @@ internal sealed class HistoryManager(
             var node = Parse(entry.Json);
             var earlierPath = Text(node, Entry.Earlier);
             var whole = scope.Ids.Contains(entry.Id);
-            var selected = whole || scope.Kinds.Contains(Kinds.Closed) && entry.ClosedAt < scope.Before
-                && (!scope.Narrowed || Text(node, Entry.Workspace) is { } ws && scope.Workspaces.Contains(ws)
-                    || TagsOf(node).Any(scope.Tags.Contains));
+            var inScope = !scope.Narrowed || Text(node, Entry.Workspace) is { } ws && scope.Workspaces.Contains(ws)
+                || TagsOf(node).Any(scope.Tags.Contains);
+            var selected = whole || scope.Kinds.Contains(Kinds.Closed) && entry.ClosedAt < scope.Before && inScope;
             if (selected)
             {
                 logs++;
@@ -230,9 +230,7 @@ internal sealed class HistoryManager(
                        + (keepOutput ? TakeOutput(entry, node, dryRun) : entry.Bytes);
                 if (!dryRun && !keepOutput) Closed.Delete(entry.Id);
             }
-            else if (scope.Kinds.Contains(Kinds.ClosedEarlier) && earlierPath != null
-                && (!scope.Narrowed || Text(node, Entry.Workspace) is { } tws && scope.Workspaces.Contains(tws)
-                    || TagsOf(node).Any(scope.Tags.Contains)))
+            else if (scope.Kinds.Contains(Kinds.ClosedEarlier) && earlierPath != null && inScope)
             {
                 var (dropped, size) = Earlier.DropBefore(earlierPath, scope.Before, dryRun);
                 if (dropped > 0) { trimmed++; bytes += size; }
