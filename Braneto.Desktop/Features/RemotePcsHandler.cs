@@ -109,7 +109,7 @@ internal sealed partial class RemotePcsHandler : IMessageHandler, IStartable, ID
             _page.Post(new PcAdded(m.RequestId, null));
             Post();
         }
-        catch (InvalidOperationException ex)
+        catch (Exception ex) when (ex is InvalidOperationException or HttpRequestException)
         {
             _page.Post(new PcAdded(m.RequestId, ex.Message));
         }

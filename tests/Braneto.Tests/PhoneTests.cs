@@ -160,6 +160,20 @@ public class PhoneTests
     }
 
     [Fact]
+    public void Pc_add_to_a_name_the_certificate_there_doesnt_hold_answers_with_an_error()
+    {
+        using var there = new Copy();
+        var platform = new TestPlatform();
+        var host = platform.Start();
+        there.Send(new { type = "phone:pair" });
+        var code = there.Platform.WaitFor("phone:pairing").GetProperty("code").GetString();
+
+        host.OnMessage(TestPlatform.Message(new { type = "pc:add", requestId = "add", address = $"localhost:{there.Port}", code }), null);
+
+        Assert.Equal(JsonValueKind.String, platform.WaitFor("pc:added").GetProperty("error").ValueKind);
+    }
+
+    [Fact]
     public void Pc_watch_of_a_terminal_there_streams_its_output()
     {
         using var link = new Link();
