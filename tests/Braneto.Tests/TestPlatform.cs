@@ -28,6 +28,15 @@ internal sealed class TestPlatform : IPageSink, IAppWindow, IFileDialogs, IDeskt
         Environment.SetEnvironmentVariable("BRANETO_HOST_PIPE", "braneto-host-tests-" + Environment.ProcessId);
         Environment.SetEnvironmentVariable("CLAUDE_CONFIG_DIR", ClaudeFolder);
         Environment.SetEnvironmentVariable("CODEX_HOME", CodexFolder);
+        // The shells the tests start read their startup files from a home of their own, as the SSH host's sessions do:
+        // what the account's own files run (and the locks they take) stays out; its ssh settings, where .ci/sshd names its host, stay in.
+        var home = Directory.CreateDirectory(Path.Combine(DataFolder, "home")).FullName;
+        var ssh = Path.Combine(home, ".ssh");
+        if (new FileInfo(ssh).LinkTarget is null) Directory.CreateSymbolicLink(ssh, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".ssh"));
+        Environment.SetEnvironmentVariable("HOME", home);
+        // One process holds many desktops at once and its tests wait by blocking; threads ready beforehand answer a hook
+        // within the 3 s it gives the pipe, where a pool that grows a thread at a time would not.
+        ThreadPool.SetMinThreads(64, 64);
     }
 
     private readonly List<JsonElement> _posted = [];
